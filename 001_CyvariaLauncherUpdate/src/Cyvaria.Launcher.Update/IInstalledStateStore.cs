@@ -1,0 +1,14 @@
+namespace Cyvaria.Launcher.Update
+{
+    public interface IInstalledStateStore
+    {
+        InstalledState? Load();
+
+        void Save(InstalledState state);
+
+        string? GetRecoveryManifest()
+        {
+            return Load()?.ManifestEnvelope;
+        }
+    }
+}

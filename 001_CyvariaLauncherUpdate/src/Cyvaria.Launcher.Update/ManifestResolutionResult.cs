@@ -1,0 +1,67 @@
+using Cyvaria.Launcher.Core.Errors;
+using Cyvaria.Launcher.Update.Manifests;
+
+namespace Cyvaria.Launcher.Update;
+
+/// <summary>
+/// Describes the outcome of manifest retrieval and authentication.
+/// </summary>
+public sealed record ManifestResolutionResult(
+    ManifestResolutionStatus Status,
+    string Message,
+    AuthenticatedManifest? Manifest = null,
+    IReadOnlyList<ManifestIssue>? Issues = null)
+{
+    public bool Succeeded => Status == ManifestResolutionStatus.Succeeded;
+
+    public LauncherErrorCode ErrorCode => Status switch
+    {
+        ManifestResolutionStatus.Succeeded => LauncherErrorCode.None,
+        ManifestResolutionStatus.Cancelled => LauncherErrorCode.OperationCancelled,
+        ManifestResolutionStatus.HostNotAllowed =>
+            LauncherErrorCode.ManifestHostNotAllowed,
+        ManifestResolutionStatus.ResponseTooLarge =>
+            LauncherErrorCode.ManifestResponseTooLarge,
+        ManifestResolutionStatus.SignatureInvalid =>
+            LauncherErrorCode.ManifestSignatureInvalid,
+        ManifestResolutionStatus.Expired =>
+            LauncherErrorCode.ManifestExpired,
+        ManifestResolutionStatus.ChannelMismatch =>
+            LauncherErrorCode.ManifestChannelMismatch,
+        ManifestResolutionStatus.DowngradeRejected =>
+            LauncherErrorCode.ManifestVersionDowngrade,
+        ManifestResolutionStatus.UntrustedKey =>
+            LauncherErrorCode.ManifestSigningKeyUntrusted,
+        ManifestResolutionStatus.KeyRevoked =>
+            LauncherErrorCode.ManifestSigningKeyRevoked,
+        ManifestResolutionStatus.ClockRollback =>
+            LauncherErrorCode.ClockRollbackDetected,
+        ManifestResolutionStatus.ReplayDetected =>
+            LauncherErrorCode.ManifestReplayDetected,
+        ManifestResolutionStatus.TrustStateFailed =>
+            LauncherErrorCode.ManifestTrustStateFailed,
+        ManifestResolutionStatus.TransportFailed or
+        ManifestResolutionStatus.RedirectRejected or
+        ManifestResolutionStatus.Timeout or
+        ManifestResolutionStatus.InvalidResponse =>
+            LauncherErrorCode.NetworkUnavailable,
+        _ => LauncherErrorCode.ManifestSignatureInvalid
+    };
+
+    public static ManifestResolutionResult Success(
+        AuthenticatedManifest manifest)
+    {
+        return new ManifestResolutionResult(
+            ManifestResolutionStatus.Succeeded,
+            "The update manifest was authenticated.",
+            manifest);
+    }
+
+    public static ManifestResolutionResult Failure(
+        ManifestResolutionStatus status,
+        string message,
+        IReadOnlyList<ManifestIssue>? issues = null)
+    {
+        return new ManifestResolutionResult(status, message, null, issues);
+    }
+}

@@ -1,0 +1,6 @@
+namespace Cyvaria.Launcher.Update.Transport;
+
+public interface IManifestTransport
+{
+    Task<ManifestFetchResult> FetchAsync(CancellationToken cancellationToken = default);
+}

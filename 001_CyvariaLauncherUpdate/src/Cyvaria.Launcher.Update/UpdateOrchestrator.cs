@@ -1,0 +1,14 @@
+namespace Cyvaria.Launcher.Update;
+
+public enum UpdateOrchestrationState
+{
+    Idle,
+    Checking,
+    UpdateAvailable,
+    Downloading,
+    Verifying,
+    Applying,
+    Recovering,
+    Completed,
+    Failed
+}

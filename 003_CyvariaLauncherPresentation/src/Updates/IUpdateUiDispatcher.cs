@@ -1,0 +1,8 @@
+namespace Cyvaria.Launcher.Presentation.Updates;
+
+public interface IUpdateUiDispatcher
+{
+    bool CheckAccess();
+
+    void Post(Action action);
+}

@@ -1,0 +1,7 @@
+namespace Cyvaria.Launcher.Core.Client;
+
+public enum ClientRenderer
+{
+    DirectX,
+    OpenGl
+}

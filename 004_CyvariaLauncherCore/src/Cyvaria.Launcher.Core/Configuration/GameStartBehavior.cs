@@ -1,0 +1,8 @@
+namespace Cyvaria.Launcher.Core.Configuration;
+
+public enum GameStartBehavior
+{
+    KeepOpen,
+    Minimize,
+    Close
+}

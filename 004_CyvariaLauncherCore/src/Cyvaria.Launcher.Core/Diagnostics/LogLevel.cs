@@ -1,0 +1,11 @@
+namespace Cyvaria.Launcher.Core.Diagnostics;
+
+public enum LogLevel
+{
+    Trace,
+    Debug,
+    Information,
+    Warning,
+    Error,
+    Critical
+}

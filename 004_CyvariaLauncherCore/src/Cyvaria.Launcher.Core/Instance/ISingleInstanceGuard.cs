@@ -1,0 +1,6 @@
+namespace Cyvaria.Launcher.Core.Instance;
+
+public interface ISingleInstanceGuard : IDisposable
+{
+    bool TryAcquire();
+}

@@ -1,0 +1,6 @@
+namespace Cyvaria.Launcher.Core.Time;
+
+public interface IClock
+{
+    DateTimeOffset UtcNow { get; }
+}
