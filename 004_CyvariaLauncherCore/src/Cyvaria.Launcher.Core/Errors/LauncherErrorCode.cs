@@ -10,6 +10,7 @@ public enum LauncherErrorCode
     IoFailure = 1004,
     Cancelled = 1005,
     SingleInstance = 1006,
+    InvalidArgument = 1007,
     ClientNotFound = 1100,
     ClientLaunchDisabled = 1101,
     ClientLaunchFailed = 1102,

@@ -1,0 +1,6 @@
+namespace Cyvaria.Launcher.Core.IO;
+
+public interface IDiskSpaceProvider
+{
+    long GetAvailableFreeSpace(string path);
+}
