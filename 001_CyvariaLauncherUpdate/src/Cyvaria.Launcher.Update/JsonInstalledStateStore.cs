@@ -83,7 +83,7 @@ namespace Cyvaria.Launcher.Update
                 || exception is UnauthorizedAccessException)
             {
                 throw new LauncherException(
-                    LauncherErrorCode.LocalIoFailed,
+                    LauncherErrorCode.IoFailure,
                     "The local launcher state could not be read.",
                     exception);
             }
@@ -130,7 +130,7 @@ namespace Cyvaria.Launcher.Update
                 || exception is NotSupportedException)
             {
                 throw new LauncherException(
-                    LauncherErrorCode.LocalIoFailed,
+                    LauncherErrorCode.IoFailure,
                     "The local launcher state could not be saved.",
                     exception);
             }

@@ -97,7 +97,7 @@ namespace Cyvaria.Launcher.Update
                 || exception is UnauthorizedAccessException)
             {
                 throw new LauncherException(
-                    LauncherErrorCode.LocalIoFailed,
+                    LauncherErrorCode.IoFailure,
                     "The local trust state could not be read.",
                     exception);
             }
@@ -142,7 +142,7 @@ namespace Cyvaria.Launcher.Update
                 || exception is NotSupportedException)
             {
                 throw new LauncherException(
-                    LauncherErrorCode.LocalIoFailed,
+                    LauncherErrorCode.IoFailure,
                     "The local trust state could not be saved.",
                     exception);
             }

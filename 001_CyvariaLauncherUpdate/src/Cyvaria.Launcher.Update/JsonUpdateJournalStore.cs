@@ -115,7 +115,7 @@ namespace Cyvaria.Launcher.Update
                 || exception is NotSupportedException)
             {
                 throw new LauncherException(
-                    LauncherErrorCode.LocalIoFailed,
+                    LauncherErrorCode.IoFailure,
                     "The update journal could not be read.",
                     exception);
             }
@@ -174,7 +174,7 @@ namespace Cyvaria.Launcher.Update
                 || exception is NotSupportedException)
             {
                 throw new LauncherException(
-                    LauncherErrorCode.LocalIoFailed,
+                    LauncherErrorCode.IoFailure,
                     "The update journal could not be saved.",
                     exception);
             }

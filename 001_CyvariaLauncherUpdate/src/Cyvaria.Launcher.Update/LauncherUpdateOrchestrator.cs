@@ -100,7 +100,7 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
                 {
                     return Fail(
                         pendingRecovery.ErrorCode == LauncherErrorCode.None
-                            ? LauncherErrorCode.UpdateRecoveryFailed
+                            ? LauncherErrorCode.UpdateRollbackFailed
                             : pendingRecovery.ErrorCode,
                         pendingRecovery.Message,
                         recovery: pendingRecovery);
@@ -185,7 +185,7 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
         }
         catch (OperationCanceledException)
         {
-            return Fail(LauncherErrorCode.DownloadCancelled, "The update check was cancelled.");
+            return Fail(LauncherErrorCode.Cancelled, "The update check was cancelled.");
         }
         catch (LauncherException exception)
         {
@@ -202,7 +202,7 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
     {
         if (token is null)
         {
-            return Rejected(LauncherErrorCode.UpdatePlanExpired, "The update plan is no longer valid. Check for updates again.");
+            return Rejected(LauncherErrorCode.UpdatePlanStale, "The update plan is no longer valid. Check for updates again.");
         }
 
         if (!await _gate.WaitAsync(0, cancellationToken).ConfigureAwait(false))
@@ -257,7 +257,7 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
         }
         catch (OperationCanceledException)
         {
-            return Fail(LauncherErrorCode.DownloadCancelled, "The update was cancelled.", token);
+            return Fail(LauncherErrorCode.Cancelled, "The update was cancelled.", token);
         }
         catch (LauncherException exception)
         {
@@ -284,7 +284,7 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
             if (recovery.Status == UpdateRecoveryStatus.Failed)
             {
                 return Fail(
-                    recovery.ErrorCode == LauncherErrorCode.None ? LauncherErrorCode.UpdateRecoveryFailed : recovery.ErrorCode,
+                    recovery.ErrorCode == LauncherErrorCode.None ? LauncherErrorCode.UpdateRollbackFailed : recovery.ErrorCode,
                     recovery.Message,
                     recovery: recovery);
             }
@@ -300,7 +300,7 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
         }
         catch (OperationCanceledException)
         {
-            return Fail(LauncherErrorCode.DownloadCancelled, "Recovery was cancelled.");
+            return Fail(LauncherErrorCode.Cancelled, "Recovery was cancelled.");
         }
         catch (LauncherException exception)
         {
@@ -316,7 +316,7 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
     {
         if (!ManifestVersion.TryParse(_options.LauncherVersion, out var launcherVersion))
         {
-            throw new LauncherException(LauncherErrorCode.ManifestVersionInvalid, "The launcher version is not a valid semantic version.");
+            throw new LauncherException(LauncherErrorCode.ConfigurationInvalid, "The launcher version is not a valid semantic version.");
         }
 
         ManifestVersion? installedVersion = null;
@@ -324,7 +324,7 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
         {
             if (!ManifestVersion.TryParse(_options.InstalledVersion, out var parsedInstalled))
             {
-                throw new LauncherException(LauncherErrorCode.ManifestVersionInvalid, "The installed version is not a valid semantic version.");
+                throw new LauncherException(LauncherErrorCode.StateInvalid, "The installed version is not a valid semantic version.");
             }
 
             installedVersion = parsedInstalled;
@@ -349,7 +349,7 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
         if (!ReferenceEquals(Volatile.Read(ref _token), token))
         {
             return Rejected(
-                LauncherErrorCode.UpdatePlanExpired,
+                LauncherErrorCode.UpdatePlanStale,
                 "The update plan is no longer valid. Check for updates again.");
         }
 
@@ -369,24 +369,24 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
         if (!ReferenceEquals(Volatile.Read(ref _token), token))
         {
             throw new LauncherException(
-                LauncherErrorCode.UpdatePlanExpired,
+                LauncherErrorCode.UpdatePlanStale,
                 "The update plan is no longer valid. Check for updates again.");
         }
 
         var now = _clock.UtcNow;
         if (token.IssuedAtUtc > now.AddMinutes(1))
         {
-            throw new LauncherException(LauncherErrorCode.ClockRollback, "The system clock moved backwards while the update was planned.");
+            throw new LauncherException(LauncherErrorCode.ManifestClockRollback, "The system clock moved backwards while the update was planned.");
         }
 
         if (now > token.ValidUntilUtc)
         {
-            throw new LauncherException(LauncherErrorCode.UpdatePlanExpired, "The update plan expired. Check for updates again.");
+            throw new LauncherException(LauncherErrorCode.UpdatePlanStale, "The update plan expired. Check for updates again.");
         }
 
         if (!string.Equals(token.ClientRoot, _manager.Layout.ClientRoot, StringComparison.OrdinalIgnoreCase))
         {
-            throw new LauncherException(LauncherErrorCode.UpdatePlanExpired, "The update plan belongs to a different client root.");
+            throw new LauncherException(LauncherErrorCode.UpdatePlanStale, "The update plan belongs to a different client root.");
         }
 
         var manifest = token.Manifest.Manifest;
@@ -396,8 +396,8 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
         {
             throw new LauncherException(
                 issues.Any(i => i.Code == ManifestIssueCode.DowngradeRejected)
-                    ? LauncherErrorCode.UpdateDowngradeRejected
-                    : LauncherErrorCode.ManifestProtocolVersionUnsupported,
+                    ? LauncherErrorCode.ManifestDowngrade
+                    : LauncherErrorCode.ManifestInvalid,
                 "The update plan no longer satisfies the current installed version or manifest policy.");
         }
 
@@ -408,7 +408,7 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
 
         if (!string.Equals(manifest.Product, "CYVARIA", StringComparison.Ordinal))
         {
-            throw new LauncherException(LauncherErrorCode.ManifestProtocolVersionUnsupported, "The manifest product is not CYVARIA.");
+            throw new LauncherException(LauncherErrorCode.ManifestInvalid, "The manifest product is not CYVARIA.");
         }
 
         if (!string.Equals(manifest.Channel, _manager.Options.ExpectedChannel, StringComparison.Ordinal))
@@ -418,18 +418,18 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
 
         if (!string.Equals(ManifestComponents.EffectiveComponent(manifest), _manager.Options.ExpectedComponent, StringComparison.Ordinal))
         {
-            throw new LauncherException(LauncherErrorCode.ManifestProtocolVersionUnsupported, "The manifest component does not match this launcher update path.");
+            throw new LauncherException(LauncherErrorCode.ManifestInvalid, "The manifest component does not match this launcher update path.");
         }
 
         if (!ManifestVersion.TryParse(manifest.Version, out _))
         {
-            throw new LauncherException(LauncherErrorCode.ManifestProtocolVersionUnsupported, "The manifest version is invalid.");
+            throw new LauncherException(LauncherErrorCode.ManifestInvalid, "The manifest version is invalid.");
         }
 
         if (!string.Equals(token.Plan.Version, manifest.Version, StringComparison.Ordinal))
         {
             throw new LauncherException(
-                LauncherErrorCode.UpdatePlanExpired,
+                LauncherErrorCode.UpdatePlanStale,
                 "The update plan does not match the authenticated manifest.");
         }
 
@@ -439,7 +439,7 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
                 StringComparison.Ordinal))
         {
             throw new LauncherException(
-                LauncherErrorCode.UpdatePlanExpired,
+                LauncherErrorCode.UpdatePlanStale,
                 "The authenticated manifest changed after planning.");
         }
 
@@ -447,17 +447,17 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
         {
             if (!string.Equals(_trust.CaptureSnapshot().Fingerprint, token.Trust.Fingerprint, StringComparison.Ordinal))
             {
-                throw new LauncherException(LauncherErrorCode.UpdatePlanExpired, "The trust state changed after planning. Check for updates again.");
+                throw new LauncherException(LauncherErrorCode.UpdatePlanStale, "The trust state changed after planning. Check for updates again.");
             }
 
             if (_trust.IsRevoked(manifest.KeyId))
             {
-                throw new LauncherException(LauncherErrorCode.ManifestRevoked, "The manifest was signed by a revoked key.");
+                throw new LauncherException(LauncherErrorCode.ManifestKeyRevoked, "The manifest was signed by a revoked key.");
             }
 
             if (!_trust.IsClockConsistent(now))
             {
-                throw new LauncherException(LauncherErrorCode.ClockRollback, "The system clock is earlier than the last trusted time.");
+                throw new LauncherException(LauncherErrorCode.ManifestClockRollback, "The system clock is earlier than the last trusted time.");
             }
         }
 
@@ -526,7 +526,7 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
     }
 
     private static UpdateOrchestrationResult Busy(string message) =>
-        new(UpdateOrchestrationState.Failed, message, errorCode: LauncherErrorCode.UpdateInProgress);
+        new(UpdateOrchestrationState.Failed, message, errorCode: LauncherErrorCode.UpdateTransactionBusy);
 
     private static UpdateOrchestrationResult Rejected(LauncherErrorCode errorCode, string message, UpdatePlanToken? token = null) =>
         new(UpdateOrchestrationState.Failed, message, token, errorCode: errorCode);
@@ -547,7 +547,7 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
             if (!ReferenceEquals(manifest, _token.Manifest))
             {
                 throw new LauncherException(
-                    LauncherErrorCode.UpdatePlanExpired,
+                    LauncherErrorCode.UpdatePlanStale,
                     "The update plan does not match the authenticated manifest.");
             }
 

@@ -17,35 +17,35 @@ public sealed record ManifestResolutionResult(
     public LauncherErrorCode ErrorCode => Status switch
     {
         ManifestResolutionStatus.Succeeded => LauncherErrorCode.None,
-        ManifestResolutionStatus.Cancelled => LauncherErrorCode.OperationCancelled,
+        ManifestResolutionStatus.Cancelled => LauncherErrorCode.Cancelled,
         ManifestResolutionStatus.HostNotAllowed =>
             LauncherErrorCode.ManifestHostNotAllowed,
         ManifestResolutionStatus.ResponseTooLarge =>
             LauncherErrorCode.ManifestResponseTooLarge,
         ManifestResolutionStatus.SignatureInvalid =>
-            LauncherErrorCode.ManifestSignatureInvalid,
+            LauncherErrorCode.SignatureInvalid,
         ManifestResolutionStatus.Expired =>
             LauncherErrorCode.ManifestExpired,
         ManifestResolutionStatus.ChannelMismatch =>
             LauncherErrorCode.ManifestChannelMismatch,
         ManifestResolutionStatus.DowngradeRejected =>
-            LauncherErrorCode.ManifestVersionDowngrade,
+            LauncherErrorCode.ManifestDowngrade,
         ManifestResolutionStatus.UntrustedKey =>
-            LauncherErrorCode.ManifestSigningKeyUntrusted,
+            LauncherErrorCode.ManifestUntrustedKey,
         ManifestResolutionStatus.KeyRevoked =>
-            LauncherErrorCode.ManifestSigningKeyRevoked,
+            LauncherErrorCode.ManifestKeyRevoked,
         ManifestResolutionStatus.ClockRollback =>
-            LauncherErrorCode.ClockRollbackDetected,
+            LauncherErrorCode.ManifestClockRollback,
         ManifestResolutionStatus.ReplayDetected =>
             LauncherErrorCode.ManifestReplayDetected,
         ManifestResolutionStatus.TrustStateFailed =>
-            LauncherErrorCode.ManifestTrustStateFailed,
+            LauncherErrorCode.StateInvalid,
         ManifestResolutionStatus.TransportFailed or
         ManifestResolutionStatus.RedirectRejected or
         ManifestResolutionStatus.Timeout or
         ManifestResolutionStatus.InvalidResponse =>
-            LauncherErrorCode.NetworkUnavailable,
-        _ => LauncherErrorCode.ManifestSignatureInvalid
+            LauncherErrorCode.ManifestTransportFailed,
+        _ => LauncherErrorCode.SignatureInvalid
     };
 
     public static ManifestResolutionResult Success(

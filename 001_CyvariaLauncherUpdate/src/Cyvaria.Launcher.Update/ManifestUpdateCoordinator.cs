@@ -131,7 +131,7 @@ public sealed class ManifestUpdateCoordinator : IDisposable
             catch (LauncherException exception)
             {
                 return Failure(
-                    exception.Code == LauncherErrorCode.ClockRollbackDetected
+                    exception.Code == LauncherErrorCode.ManifestClockRollback
                         ? ManifestResolutionStatus.ClockRollback
                         : ManifestResolutionStatus.ReplayDetected,
                     exception.Message);

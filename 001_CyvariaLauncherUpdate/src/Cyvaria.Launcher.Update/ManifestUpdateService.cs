@@ -88,8 +88,8 @@ public sealed class ManifestUpdateService : IUpdateService, IDisposable
             minimumVersion,
             previousVersion,
             _clock.UtcNow,
-            AllowUnsignedLocal: _options.AllowUnsignedLocalManifest,
-            AllowedProduct: "client");
+            AllowUnsignedLocalManifest: _options.AllowUnsignedLocalManifest,
+            ExpectedComponent: "client");
 
         var resolution = await _coordinator
             .ResolveAsync(context, cancellationToken)

@@ -20,6 +20,9 @@ public sealed class UpdateDownloadOptions
     public long MaxFileBytes { get; init; } = 4294967296L;
     public long MinimumFreeSpaceBytes { get; init; } = 256L * 1024L * 1024L;
     public TimeSpan RetryBaseDelay { get; init; } = TimeSpan.FromMilliseconds(250);
+    public string PartialExtension => ".part";
+    public string PartialMetadataExtension => ".part.json";
+    public int MaxRetries => MaxAttempts - 1;
 
     public IReadOnlyList<string> Validate()
     {

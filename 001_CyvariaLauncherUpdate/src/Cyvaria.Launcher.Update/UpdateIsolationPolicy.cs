@@ -315,5 +315,5 @@ public static class UpdateIsolationPolicy
     }
 
     private static LauncherException Isolation(string message)
-        => new LauncherException(LauncherErrorCode.UpdateTransactionIsolationRejected, message);
+        => new LauncherException(LauncherErrorCode.UpdateIsolationViolation, message);
 }

@@ -1,13 +1,8 @@
 using Cyvaria.Launcher.Core.Configuration;
 using Cyvaria.Launcher.Core.Errors;
 using Cyvaria.Launcher.Core.IO;
-using Cyvaria.Launcher.Core.Logging;
 using Cyvaria.Launcher.Core.Time;
-using Cyvaria.Launcher.Update.Diagnostics;
 using Cyvaria.Launcher.Update.Manifests;
-using Cyvaria.Launcher.Update.Network;
-using Cyvaria.Launcher.Update.Signing;
-using Cyvaria.Launcher.Update.Transactions;
 
 namespace Cyvaria.Launcher.Update;
 

@@ -78,7 +78,7 @@ namespace Cyvaria.Launcher.Update
             if (!string.Equals(manifest.Channel, "local", StringComparison.Ordinal))
             {
                 throw new LauncherException(
-                    LauncherErrorCode.ManifestIntegrityInvalid,
+                    LauncherErrorCode.ManifestInvalid,
                     "The legacy planning path is restricted to the local channel. Use an authenticated manifest.");
             }
 
@@ -108,7 +108,7 @@ namespace Cyvaria.Launcher.Update
                 if (!seenPaths.Add(relativePath))
                 {
                     throw new LauncherException(
-                        LauncherErrorCode.ManifestIntegrityInvalid,
+                        LauncherErrorCode.ManifestInvalid,
                         $"The manifest contains the duplicate path '{relativePath}'.");
                 }
 
@@ -125,7 +125,7 @@ namespace Cyvaria.Launcher.Update
                 }
                 else
                 {
-                    action = UpdatePlanAction.Replace;
+                    action = UpdatePlanAction.Update;
                 }
 
                 items.Add(new UpdatePlanItem(

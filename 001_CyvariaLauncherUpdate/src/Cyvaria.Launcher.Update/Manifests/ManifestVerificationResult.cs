@@ -92,11 +92,11 @@ public sealed class ManifestVerificationResult
             ManifestIssueCode.ChannelInvalid or ManifestIssueCode.ChannelMismatch
                 => LauncherErrorCode.ManifestChannelMismatch,
             ManifestIssueCode.DowngradeRejected
-                => LauncherErrorCode.VersionDowngradeRejected,
+                => LauncherErrorCode.ManifestDowngrade,
             ManifestIssueCode.ManifestTooLarge or ManifestIssueCode.FileCountInvalid or ManifestIssueCode.TotalSizeExceeded
-                => LauncherErrorCode.ManifestResourceLimitExceeded,
+                => LauncherErrorCode.ManifestLimitExceeded,
             ManifestIssueCode.KeyUnknown or ManifestIssueCode.KeyComponentNotAllowed
-                => LauncherErrorCode.ManifestKeyUnknown,
+                => LauncherErrorCode.ManifestUntrustedKey,
             ManifestIssueCode.KeyRevoked => LauncherErrorCode.ManifestKeyRevoked,
             ManifestIssueCode.ReplayDetected => LauncherErrorCode.ManifestReplayDetected,
             ManifestIssueCode.ClockRollback => LauncherErrorCode.ManifestClockRollback,
@@ -104,8 +104,8 @@ public sealed class ManifestVerificationResult
                 or ManifestIssueCode.AlgorithmNotAllowed or ManifestIssueCode.KeyAlgorithmMismatch
                 or ManifestIssueCode.SignatureInvalid or ManifestIssueCode.RotationInvalid
                 or ManifestIssueCode.RotationExpired or ManifestIssueCode.RotationUnauthorized
-                => LauncherErrorCode.ManifestSignatureInvalid,
-            _ => LauncherErrorCode.ManifestStructureInvalid,
+                => LauncherErrorCode.SignatureInvalid,
+            _ => LauncherErrorCode.ManifestInvalid,
         };
     }
 }

@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
 using Cyvaria.Launcher.Core.Errors;
 using Cyvaria.Launcher.Core.IO;
-using Cyvaria.Launcher.Core.Security;
 
 namespace Cyvaria.Launcher.Update.Manifests;
 

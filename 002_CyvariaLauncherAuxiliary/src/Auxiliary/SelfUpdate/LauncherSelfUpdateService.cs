@@ -87,7 +87,7 @@ public sealed class LauncherSelfUpdateService
             || !string.Equals(engine.Options.ExpectedComponent, "launcher", StringComparison.Ordinal))
         {
             throw new LauncherException(
-                LauncherErrorCode.TransactionState,
+                LauncherErrorCode.UpdateIsolationViolation,
                 "The self-update engine must use the launcher installation root layout.");
         }
     }
@@ -390,7 +390,7 @@ public sealed class LauncherSelfUpdateService
         }
 
         var recovery = _stateStore.GetRecoveryManifest()
-            ?? throw new LauncherException(LauncherErrorCode.InstalledStateMissing, "No launcher receipt is installed.");
+            ?? throw new LauncherException(LauncherErrorCode.StateInvalid, "No launcher receipt is installed.");
         return InstalledStateReceipts.FromManifestEnvelope(recovery, _clock.UtcNow);
     }
 

@@ -224,7 +224,7 @@ public sealed class LauncherSelfUpdateIntegration : IDisposable
     {
         if (_coordinator is null)
         {
-            throw new LauncherException(LauncherErrorCode.LauncherUpdateFailed, "Launcher self-update is disabled.");
+            throw new LauncherException(LauncherErrorCode.UpdateDisabled, "Launcher self-update is disabled.");
         }
 
         using var current = Process.GetCurrentProcess();

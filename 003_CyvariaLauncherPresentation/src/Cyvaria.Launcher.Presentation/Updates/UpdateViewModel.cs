@@ -340,7 +340,7 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
                 false,
                 UpdateOrchestrationState.Failed,
                 "The update plan is no longer valid. Check for updates again.",
-                LauncherErrorCode.UpdateManifestInvalid));
+                LauncherErrorCode.UpdatePlanStale));
         }
 
         return RunAsync(
@@ -440,7 +440,7 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
                     false,
                     UpdateOrchestrationState.Failed,
                     "The launcher is shutting down.",
-                    LauncherErrorCode.OperationCancelled);
+                    LauncherErrorCode.Cancelled);
             }
 
             if (_busy)
@@ -474,7 +474,7 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
             {
                 State = UpdateOrchestrationState.Failed;
                 StatusText = "The update operation was cancelled.";
-                ErrorCode = LauncherErrorCode.OperationCancelled;
+                ErrorCode = LauncherErrorCode.Cancelled;
                 ProgressPercent = 0;
             });
 
@@ -483,7 +483,7 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
                 true,
                 UpdateOrchestrationState.Failed,
                 "The update operation was cancelled.",
-                LauncherErrorCode.OperationCancelled);
+                LauncherErrorCode.Cancelled);
         }
         catch (LauncherException exception)
         {
@@ -524,7 +524,7 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
     {
         return new UpdateUiOperationResult(
             true,
-            cancelled || result.ErrorCode == LauncherErrorCode.OperationCancelled,
+            cancelled || result.ErrorCode == LauncherErrorCode.Cancelled,
             result.State,
             result.Message,
             result.ErrorCode);
@@ -536,7 +536,7 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
         {
             SetPendingToken(result.Token);
         }
-        else if (result.State == UpdateOrchestrationState.AlreadyUpToDate || result.ErrorCode == LauncherErrorCode.UpdateManifestInvalid)
+        else if (result.State == UpdateOrchestrationState.AlreadyUpToDate || result.ErrorCode == LauncherErrorCode.UpdatePlanStale)
         {
             SetPendingToken(null);
         }
@@ -849,7 +849,7 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
             false,
             UpdateOrchestrationState.Failed,
             "Another update operation is already in progress.",
-            LauncherErrorCode.ProcessBusy);
+            LauncherErrorCode.UpdateTransactionBusy);
     }
 
     private static UpdateUiOperationResult Disabled()

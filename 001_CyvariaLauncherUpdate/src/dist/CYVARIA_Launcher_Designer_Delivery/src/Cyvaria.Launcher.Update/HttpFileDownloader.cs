@@ -63,9 +63,9 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
 
     public Uri ResolveSourceUri(string relativePath)
     {
-        if (_options.Addressing == UpdateDownloadAddressing.ContentSha256)
+        if (_options.Addressing == UpdateDownloadAddressing.ContentAddressed)
         {
-            throw new LauncherException(LauncherErrorCode.UnsafeFilePath,
+            throw new LauncherException(LauncherErrorCode.PathSecurity,
                 "Content-addressed downloads require the expected SHA-256.");
         }
 
@@ -75,13 +75,13 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
     public Uri ResolveSourceUri(string relativePath, string expectedSha256)
     {
         var relative = ManagedFilePolicy.EnsureAllowed(relativePath);
-        if (_options.Addressing != UpdateDownloadAddressing.ContentSha256)
+        if (_options.Addressing != UpdateDownloadAddressing.ContentAddressed)
         {
             return ResolveRelativePathUri(relative);
         }
         if (!Sha256FileVerifier.IsSha256Hex(expectedSha256))
         {
-            throw new LauncherException(LauncherErrorCode.ArtifactHashMismatch,
+            throw new LauncherException(LauncherErrorCode.IntegrityFailure,
                 "A content-addressed download requires a valid SHA-256.");
         }
 
@@ -109,7 +109,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
         if (!TryValidateRequest(request, out var validationError, out var sourceUri))
         {
             return UpdateFileDownloadResult.Failure(
-                UpdateFileDownloadStatus.ValidationFailed,
+                UpdateFileDownloadStatus.RequestRejected,
                 validationError,
                 0);
         }
@@ -143,7 +143,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
         }
 
         return UpdateFileDownloadResult.Failure(
-            UpdateFileDownloadStatus.TransportFailure,
+            UpdateFileDownloadStatus.Failed,
             "The update file could not be downloaded.",
             _options.MaxRetries + 1);
     }
@@ -188,7 +188,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
                 if (redirects >= _options.MaxRedirects)
                 {
                     return Failure(
-                        UpdateFileDownloadStatus.RedirectRejected,
+                        UpdateFileDownloadStatus.RequestRejected,
                         "The update file request exceeded the redirect limit.",
                         attempt);
                 }
@@ -199,12 +199,12 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
                         out var redirect,
                         out var error))
                 {
-                    return Failure(UpdateFileDownloadStatus.RedirectRejected, error, attempt);
+                    return Failure(UpdateFileDownloadStatus.RequestRejected, error, attempt);
                 }
                 if (!visited.Add(redirect.AbsoluteUri))
                 {
                     return Failure(
-                        UpdateFileDownloadStatus.RedirectRejected,
+                        UpdateFileDownloadStatus.RequestRejected,
                         "The update file redirect looped.",
                         attempt);
                 }
@@ -220,7 +220,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
                 resume = ResumeState.Empty;
                 return new DownloadOutcome(
                     UpdateFileDownloadResult.Failure(
-                        UpdateFileDownloadStatus.HttpError,
+                        UpdateFileDownloadStatus.SourceUnavailable,
                         "The server rejected the requested resume range.",
                         attempt),
                     Retry: true);
@@ -231,7 +231,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
                 var code = (int)response.StatusCode;
                 return new DownloadOutcome(
                     UpdateFileDownloadResult.Failure(
-                        UpdateFileDownloadStatus.HttpError,
+                        UpdateFileDownloadStatus.SourceUnavailable,
                         $"The update server returned HTTP {code}.",
                         attempt),
                     Retry: TransientStatusCodes.Contains(code));
@@ -252,7 +252,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
                     resume = ResumeState.Empty;
                     return new DownloadOutcome(
                         UpdateFileDownloadResult.Failure(
-                            UpdateFileDownloadStatus.TransportFailure,
+                            UpdateFileDownloadStatus.Failed,
                             "The server could not prove the resume identity.",
                             attempt),
                         Retry: true);
@@ -298,7 +298,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
                 return new DownloadOutcome(
                     write.Result ??
                     UpdateFileDownloadResult.Failure(
-                        UpdateFileDownloadStatus.TransportFailure,
+                        UpdateFileDownloadStatus.Failed,
                         "The update file could not be written.",
                         0),
                     write.Retry);
@@ -310,7 +310,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
                 SaveMetadata(metadataPath, request, initialUri, resume.ETag);
                 return new DownloadOutcome(
                     UpdateFileDownloadResult.Failure(
-                        UpdateFileDownloadStatus.TransportFailure,
+                        UpdateFileDownloadStatus.Failed,
                         "The update file download ended before the expected size.",
                         attempt),
                     Retry: true);
@@ -326,7 +326,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
                 DeleteFile(partPath);
                 DeleteFile(metadataPath);
                 return Failure(
-                    UpdateFileDownloadStatus.IntegrityFailure,
+                    UpdateFileDownloadStatus.ChecksumMismatch,
                     "The downloaded file failed its SHA-256 verification.",
                     attempt);
             }
@@ -344,7 +344,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
             {
                 DeleteFile(request.DestinationPath);
                 return Failure(
-                    UpdateFileDownloadStatus.IntegrityFailure,
+                    UpdateFileDownloadStatus.ChecksumMismatch,
                     "The staged file failed its final SHA-256 verification.",
                     attempt);
             }
