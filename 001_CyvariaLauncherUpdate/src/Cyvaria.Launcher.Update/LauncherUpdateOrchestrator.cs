@@ -146,7 +146,7 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
                 return new UpdateOrchestrationResult(
                     UpdateOrchestrationState.Completed,
                     current.Message,
-                    plan: plan);
+                    Plan: plan);
             }
 
             var trust = _trust?.CaptureSnapshot() ?? UpdateTrustSnapshot.Empty;
@@ -163,15 +163,15 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
                 UpdateOrchestrationState.UpdateAvailable,
                 "An update is available.",
                 manifest.Manifest.Version,
-                filesCompleted: 0,
-                filesTotal: plan.FilesToWrite,
-                bytesCompleted: 0,
-                bytesTotal: plan.BytesToWrite);
+                CompletedFiles: 0,
+                TotalFiles: plan.FilesToWrite,
+                CompletedBytes: 0,
+                TotalBytes: plan.BytesToWrite);
             Publish(available);
             _logger?.Log(
                 LogLevel.Information,
                 "An authenticated update is available.",
-                data: new Dictionary<string, object?>
+                properties: new Dictionary<string, object?>
                 {
                     ["version"] = manifest.Manifest.Version,
                     ["releaseId"] = manifest.Manifest.ReleaseId,
@@ -222,8 +222,8 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
                 UpdateOrchestrationState.Downloading,
                 "Starting the update.",
                 token.Version,
-                filesTotal: token.Plan.FilesToWrite,
-                bytesTotal: token.Plan.BytesToWrite));
+                TotalFiles: token.Plan.FilesToWrite,
+                TotalBytes: token.Plan.BytesToWrite));
 
             var observer = new OrchestrationObserver(this, token);
             var guard = new PlanGuard(this, token);
@@ -235,18 +235,18 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
                     UpdateOrchestrationState.Completed,
                     result.Message,
                     token.Version,
-                    transactionId: result.TransactionId,
-                    filesCompleted: result.Plan?.FilesToWrite ?? token.Plan.FilesToWrite,
-                    filesTotal: result.Plan?.FilesToWrite ?? token.Plan.FilesToWrite,
-                    bytesCompleted: token.Plan.BytesToWrite,
-                    bytesTotal: token.Plan.BytesToWrite);
+                    TransactionId: result.TransactionId,
+                    CompletedFiles: result.Plan?.FilesToWrite ?? token.Plan.FilesToWrite,
+                    TotalFiles: result.Plan?.FilesToWrite ?? token.Plan.FilesToWrite,
+                    CompletedBytes: token.Plan.BytesToWrite,
+                    TotalBytes: token.Plan.BytesToWrite);
                 Publish(completed, applyResult: result);
                 return new UpdateOrchestrationResult(
                     UpdateOrchestrationState.Completed,
                     result.Message,
-                    applyResult: result,
-                    plan: result.Plan,
-                    errorCode: result.ErrorCode);
+                    Apply: result,
+                    Plan: result.Plan,
+                    ErrorCode: result.ErrorCode);
             }
 
             return Fail(
@@ -290,13 +290,13 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
             }
 
             Volatile.Write(ref _token, null);
-            var completed = new UpdateProgress(UpdateOrchestrationState.Completed, recovery.Message, transactionId: recovery.TransactionId);
+            var completed = new UpdateProgress(UpdateOrchestrationState.Completed, recovery.Message, TransactionId: recovery.TransactionId);
             Publish(completed, recoveryResult: recovery);
             return new UpdateOrchestrationResult(
                 UpdateOrchestrationState.Completed,
                 recovery.Message,
-                recoveryResult: recovery,
-                errorCode: recovery.ErrorCode);
+                Recovery: recovery,
+                ErrorCode: recovery.ErrorCode);
         }
         catch (OperationCanceledException)
         {
@@ -512,7 +512,7 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
                 message,
                 token?.Version,
                 apply?.TransactionId,
-                errorCode: errorCode),
+                ErrorCode: errorCode),
             apply,
             recovery);
         return new UpdateOrchestrationResult(
@@ -526,10 +526,10 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
     }
 
     private static UpdateOrchestrationResult Busy(string message) =>
-        new(UpdateOrchestrationState.Failed, message, errorCode: LauncherErrorCode.UpdateTransactionBusy);
+        new(UpdateOrchestrationState.Failed, message, ErrorCode: LauncherErrorCode.UpdateTransactionBusy);
 
     private static UpdateOrchestrationResult Rejected(LauncherErrorCode errorCode, string message, UpdatePlanToken? token = null) =>
-        new(UpdateOrchestrationState.Failed, message, token, errorCode: errorCode);
+        new(UpdateOrchestrationState.Failed, message, token, ErrorCode: errorCode);
 
     private sealed class PlanGuard : IUpdateTransactionGuard
     {
@@ -579,7 +579,7 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
                 UpdateTransactionPhase.Downloading => UpdateOrchestrationState.Downloading,
                 UpdateTransactionPhase.Verifying => UpdateOrchestrationState.Verifying,
                 UpdateTransactionPhase.Committing => UpdateOrchestrationState.Applying,
-                UpdateTransactionPhase.RollingBack => UpdateOrchestrationState.Recovering,
+                UpdateTransactionPhase.RollingBack => UpdateOrchestrationState.RollingBack,
                 UpdateTransactionPhase.Recovering => UpdateOrchestrationState.Recovering,
                 _ => UpdateOrchestrationState.Applying,
             };

@@ -9,6 +9,7 @@ public enum UpdateOrchestrationState
     Verifying,
     Applying,
     Recovering,
+    RollingBack,
     Completed,
     Failed
 }
