@@ -82,7 +82,7 @@ public sealed class LauncherSelfUpdateService
         _launcherVersion = launcherVersion;
         // The target tree must be the launcher layout; never infer it from the hosting launcher.
         var layout = engine.Layout;
-        if (layout.TargetLayout != UpdateTargetLayout.LauncherFiles
+        if (layout.TargetLayout != UpdateTargetLayout.LauncherInstallRoot
             || !string.Equals(layout.DataRoot, paths.InstallRoot, StringComparison.OrdinalIgnoreCase)
             || !string.Equals(engine.Options.ExpectedComponent, "launcher", StringComparison.Ordinal))
         {
@@ -203,12 +203,12 @@ public sealed class LauncherSelfUpdateService
 
         Report(SelfUpdateStage.Checking, "Verifying the new version");
         var resolution = await _coordinator.ResolveAsync(new ManifestVerificationContext(
-            Channel: request.Channel,
-            CurrentVersion: ManifestVersion.Parse(_launcherVersion),
-            RollbackFloor: floor,
-            NowUtc: _clock.UtcNow,
-            AllowUnsignedLocal: false,
-            RequiredComponent: "launcher"), cancellationToken).ConfigureAwait(false);
+            ExpectedChannel: request.Channel,
+            LauncherVersion: ManifestVersion.Parse(_launcherVersion),
+            InstalledVersion: floor,
+            UtcNow: _clock.UtcNow,
+            AllowUnsignedLocalManifest: false,
+            ExpectedComponent: "launcher"), cancellationToken).ConfigureAwait(false);
 
         if (!resolution.Succeeded || resolution.Manifest is null || resolution.Manifest.IsUnsignedLocal)
         {
@@ -241,7 +241,7 @@ public sealed class LauncherSelfUpdateService
             ? null
             : new TransactionProgressAdapter(this), cancellationToken: cancellationToken).ConfigureAwait(false);
 
-        if (apply.Status == UpdateApplyStatus.UpToDate)
+        if (apply.Status == UpdateApplyStatus.NoPatchRequired)
         {
             return await RestartAsync(request, new SelfUpdateOutcome(
                 SelfUpdateExitCode.UpToDate, "The launcher is already up to date.",
@@ -480,7 +480,7 @@ public sealed class LauncherSelfUpdateService
                 ? LogLevel.Information
                 : LogLevel.Warning,
             "Launcher self-update finished.",
-            data: new Dictionary<string, object?>
+            properties: new Dictionary<string, object?>
             {
                 ["exitCode"] = outcome.ExitCode.ToString(),
                 ["requestId"] = outcome.RequestId,

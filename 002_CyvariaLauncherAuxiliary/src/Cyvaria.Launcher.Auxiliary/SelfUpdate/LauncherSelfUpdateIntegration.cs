@@ -198,7 +198,7 @@ public sealed class LauncherSelfUpdateIntegration : IDisposable
                     current,
                     highest,
                     _clock.UtcNow,
-                    AllowDowngrade: false,
+                    AllowUnsignedLocalManifest: false,
                     ExpectedComponent: "launcher"),
                 cancellationToken)
             .ConfigureAwait(false);

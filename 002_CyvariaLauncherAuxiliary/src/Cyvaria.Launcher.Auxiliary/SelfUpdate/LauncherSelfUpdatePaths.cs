@@ -98,7 +98,7 @@ public sealed class LauncherSelfUpdatePaths
             LockFilePath = EngineLockFile,
             ExpectedChannel = channel,
             ExpectedComponent = "launcher",
-            TargetLayout = UpdateTargetLayout.LauncherApplicationFiles,
+            TargetLayout = UpdateTargetLayout.LauncherInstallRoot,
             MinimumFreeSpaceBytes = minimumFreeSpaceBytes,
             ProtectedRoots = UpdateProtectedPaths.Default
         };
