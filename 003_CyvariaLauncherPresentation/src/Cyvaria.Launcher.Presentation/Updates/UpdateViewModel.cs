@@ -536,7 +536,7 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
         {
             SetPendingToken(result.Token);
         }
-        else if (result.State == UpdateOrchestrationState.AlreadyUpToDate || result.ErrorCode == LauncherErrorCode.UpdatePlanStale)
+        else if (result.State == UpdateOrchestrationState.Completed || result.ErrorCode == LauncherErrorCode.UpdatePlanStale)
         {
             SetPendingToken(null);
         }
@@ -552,7 +552,7 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
                 AvailableVersion = result.Token.Version;
             }
 
-            if (result.State == UpdateOrchestrationState.AlreadyUpToDate)
+            if (result.State == UpdateOrchestrationState.Completed)
             {
                 ProgressPercent = 100;
             }
@@ -679,7 +679,7 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
         ProgressPercent = ComputePercent(progress);
         IsProgressVisibleUpdate();
 
-        if (progress.State is UpdateOrchestrationState.Failed or UpdateOrchestrationState.AlreadyUpToDate)
+        if (progress.State is UpdateOrchestrationState.Failed or UpdateOrchestrationState.Completed)
         {
             RefreshRecoveryPending();
         }
@@ -700,7 +700,7 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
 
     private static double ComputePercent(UpdateProgress progress)
     {
-        if (progress.State == UpdateOrchestrationState.AlreadyUpToDate)
+        if (progress.State == UpdateOrchestrationState.Completed)
         {
             return 100;
         }
@@ -723,8 +723,8 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
             UpdateOrchestrationState.Downloading => 15,
             UpdateOrchestrationState.Applying => 60,
             UpdateOrchestrationState.RollingBack => 80,
-            UpdateOrchestrationState.RecoveryRequired => 50,
-            UpdateOrchestrationState.AlreadyUpToDate => 100,
+            UpdateOrchestrationState.Recovering => 50,
+            UpdateOrchestrationState.Completed => 100,
             _ => 0
         };
     }
@@ -740,7 +740,7 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
             or UpdateOrchestrationState.Downloading
             or UpdateOrchestrationState.Applying
             or UpdateOrchestrationState.RollingBack
-            or UpdateOrchestrationState.RecoveryRequired;
+            or UpdateOrchestrationState.Recovering;
     }
 
     private void RefreshRecoveryPending()
