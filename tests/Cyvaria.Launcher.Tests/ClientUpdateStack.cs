@@ -111,7 +111,7 @@ public sealed class ClientUpdateStack : IDisposable
         public bool IsRunning() => Value;
     }
 
-    private sealed class PlentyOfSpace : IDiskSpaceProvider
+    public sealed class PlentyOfSpace : IDiskSpaceProvider
     {
         public long GetAvailableFreeSpace(string path) => long.MaxValue;
     }

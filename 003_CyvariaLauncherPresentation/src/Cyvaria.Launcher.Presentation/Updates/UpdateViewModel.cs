@@ -532,13 +532,13 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
 
     private void ApplyResult(UpdateOrchestrationResult result)
     {
-        if (result.Token is not null)
-        {
-            SetPendingToken(result.Token);
-        }
-        else if (result.State == UpdateOrchestrationState.Completed || result.ErrorCode == LauncherErrorCode.UpdatePlanStale)
+        if (result.State == UpdateOrchestrationState.Completed || result.ErrorCode == LauncherErrorCode.UpdatePlanStale)
         {
             SetPendingToken(null);
+        }
+        else if (result.Token is not null)
+        {
+            SetPendingToken(result.Token);
         }
 
         Dispatch(() =>
