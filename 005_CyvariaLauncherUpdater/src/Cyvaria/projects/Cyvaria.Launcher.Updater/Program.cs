@@ -102,7 +102,7 @@ public static class Program
                     AllowedHosts = allowedHosts,
                     Addressing = options.ContentAddressedDownloads
                         ? UpdateDownloadAddressing.ContentAddressed
-                        : UpdateDownloadAddressing.Plain,
+                        : UpdateDownloadAddressing.Flat,
                     Timeout = TimeSpan.FromSeconds(options.ManifestTimeoutSeconds),
                     MaxAttempts = options.ManifestMaxAttempts,
                     MaxRedirects = options.ManifestMaxRedirects
@@ -138,8 +138,8 @@ public static class Program
                     service.Progress = window;
                     var outcome = await service.RunAsync().ConfigureAwait(false);
                     window?.Finish(
-                        outcome.ExitCode == SelfUpdateExitCode.Success,
-                        outcome.ExitCode == SelfUpdateExitCode.Success
+                        outcome.ExitCode == SelfUpdateExitCode.Succeeded,
+                        outcome.ExitCode == SelfUpdateExitCode.Succeeded
                             ? "Update complete."
                             : "The update could not be completed. The previous version was kept.");
                     return (int)outcome.ExitCode;
