@@ -1,4 +1,5 @@
 using Cyvaria.Launcher.App.Composition;
+using Cyvaria.Launcher.Core.Errors;
 using Cyvaria.Launcher.Core.Instance;
 using Cyvaria.Launcher.Core.IO;
 using Cyvaria.Launcher.Update;
@@ -21,13 +22,21 @@ public static class Program
             ? LauncherCompositionRoot.CreateStaging()
             : LauncherCompositionRoot.CreateDefault();
         root.SelfUpdate.ConfirmStartup(args);
-        AuthenticatedManifest? launcherUpdate = root.SelfUpdate.CheckAsync().GetAwaiter().GetResult();
-        if (launcherUpdate is not null)
+        try
         {
-            // The updater replaces the launcher files once this process has exited.
-            root.SelfUpdate.StartHandoff(launcherUpdate);
-            root.Dispose();
-            return 0;
+            AuthenticatedManifest? launcherUpdate = root.SelfUpdate.CheckAsync().GetAwaiter().GetResult();
+            if (launcherUpdate is not null)
+            {
+                // The updater replaces the launcher files once this process has exited.
+                root.SelfUpdate.StartHandoff(launcherUpdate);
+                root.Dispose();
+                return 0;
+            }
+        }
+        catch (LauncherException exception)
+        {
+            // A failed launcher self-update leaves the current launcher in use.
+            root.ErrorHandler.Handle(exception, "launcher self-update");
         }
 
         System.Windows.Application application = new();
