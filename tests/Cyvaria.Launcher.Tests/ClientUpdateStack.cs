@@ -77,12 +77,8 @@ public sealed class ClientUpdateStack : IDisposable
     public LauncherUpdateOrchestrator Orchestrator { get; }
 
     /// <summary>Signs and serves a client release.</summary>
-    public Dictionary<string, byte[]> Publish(string version, params (string Path, string Content)[] files)
-    {
-        Dictionary<string, byte[]> contents = TestManifests.Files(files);
-        Server.Publish(Signer.Envelope(version, contents, Clock.UtcNow), contents);
-        return contents;
-    }
+    public Dictionary<string, byte[]> Publish(string version, params (string Path, string Content)[] files) =>
+        Signer.Publish(Server, version, Clock.UtcNow, ManifestComponents.Client, files);
 
     public string? ReadClient(string relativePath)
     {

@@ -45,6 +45,19 @@ public sealed class TestSigner : IDisposable
         return ManifestCanonicalizer.WriteEnvelope(manifest, Sign(ManifestCanonicalizer.WritePayloadBytes(manifest)));
     }
 
+    /// <summary>Signs a release of the given files and serves it with its files.</summary>
+    public Dictionary<string, byte[]> Publish(
+        FakeUpdateServer server,
+        string version,
+        DateTimeOffset issuedAt,
+        string component,
+        params (string Path, string Content)[] files)
+    {
+        Dictionary<string, byte[]> contents = TestManifests.Files(files);
+        server.Publish(Envelope(version, contents, issuedAt, component: component), contents);
+        return contents;
+    }
+
     public void Dispose() => Key.Dispose();
 }
 

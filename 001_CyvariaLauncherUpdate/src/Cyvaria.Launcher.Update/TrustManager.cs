@@ -45,14 +45,13 @@ public sealed class TrustManager
     public bool IsRevoked(string keyId) => LoadState().RevokedKeyIds.Contains(keyId, StringComparer.Ordinal);
 
     /// <summary>False when <paramref name="utcNow"/> is earlier than the last trusted time, beyond the allowed skew.</summary>
-    public bool IsClockConsistent(DateTimeOffset utcNow) =>
-        utcNow - LoadState().LastKnownUtc >= -TimeSpan.FromMinutes(ManifestLimits.AllowedClockSkewMinutes);
+    public bool IsClockConsistent(DateTimeOffset utcNow) => IsClockConsistent(LoadState(), utcNow);
 
     /// <summary>Moves the last trusted time forward after a manifest was authenticated.</summary>
     public void RecordSuccessfulVerification(DateTimeOffset utcNow)
     {
         TrustState state = LoadState();
-        if (!IsClockConsistent(utcNow))
+        if (!IsClockConsistent(state, utcNow))
         {
             throw new LauncherException(
                 LauncherErrorCode.ManifestClockRollback,
@@ -67,6 +66,9 @@ public sealed class TrustManager
     }
 
     public UpdateTrustSnapshot CaptureSnapshot() => UpdateTrustSnapshot.Create(LoadState());
+
+    private static bool IsClockConsistent(TrustState state, DateTimeOffset utcNow) =>
+        utcNow - state.LastKnownUtc >= -TimeSpan.FromMinutes(ManifestLimits.AllowedClockSkewMinutes);
 
     private TrustState LoadState() => _store.Load() ?? TrustState.Empty;
 }

@@ -56,11 +56,8 @@ public sealed class LauncherInstall : IDisposable
         Signer.Envelope(version, files, Clock.UtcNow, component: ManifestComponents.Launcher);
 
     /// <summary>Signs and serves a launcher release.</summary>
-    public void Publish(string version, params (string Path, string Content)[] files)
-    {
-        Dictionary<string, byte[]> contents = TestManifests.Files(files);
-        Server.Publish(Envelope(version, contents), contents);
-    }
+    public void Publish(string version, params (string Path, string Content)[] files) =>
+        Signer.Publish(Server, version, Clock.UtcNow, ManifestComponents.Launcher, files);
 
     public LauncherSelfUpdateIntegration Integration(IUpdaterProcessStarter starter, LauncherOptions? options = null, RootTrustAnchor? anchor = null) =>
         LauncherSelfUpdateIntegration.Create(options ?? Options, InstallRoot, null, anchor ?? Signer.Anchor, Transport(), starter, Clock);

@@ -53,11 +53,8 @@ public sealed class ComposedUpdates : IDisposable
         return result;
     }
 
-    public void Publish(string version, params (string Path, string Content)[] files)
-    {
-        Dictionary<string, byte[]> contents = TestManifests.Files(files);
-        Server.Publish(Signer.Envelope(version, contents, Clock.UtcNow), contents);
-    }
+    public void Publish(string version, params (string Path, string Content)[] files) =>
+        Signer.Publish(Server, version, Clock.UtcNow, Cyvaria.Launcher.Update.Manifests.ManifestComponents.Client, files);
 
     public void Dispose()
     {
