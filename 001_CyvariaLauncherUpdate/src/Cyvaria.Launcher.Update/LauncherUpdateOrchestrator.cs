@@ -579,7 +579,7 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
                 UpdateTransactionPhase.Downloading => UpdateOrchestrationState.Downloading,
                 UpdateTransactionPhase.Verifying => UpdateOrchestrationState.Verifying,
                 UpdateTransactionPhase.Committing => UpdateOrchestrationState.Applying,
-                UpdateTransactionPhase.RollingBack => UpdateOrchestrationState.RollingBack,
+                UpdateTransactionPhase.RollingBack => UpdateOrchestrationState.Recovering,
                 UpdateTransactionPhase.Recovering => UpdateOrchestrationState.Recovering,
                 _ => UpdateOrchestrationState.Applying,
             };

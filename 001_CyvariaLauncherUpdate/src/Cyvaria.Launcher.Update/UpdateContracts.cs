@@ -128,7 +128,6 @@ public interface IUpdateOrchestrator
     event EventHandler<UpdateCompletedEventArgs>? Completed;
 
     UpdateOrchestrationState CurrentState { get; }
-    UpdatePlanToken? CurrentToken { get; }
     bool HasPendingRecovery { get; }
 
     Task<UpdateOrchestrationResult> CheckForUpdatesAsync(CancellationToken cancellationToken = default);

@@ -40,8 +40,6 @@ public sealed class CoordinatedUpdateOrchestrator : IUpdateOrchestrator
 
     public UpdateOrchestrationState CurrentState => _inner.CurrentState;
 
-    public UpdatePlanToken? CurrentToken => _inner.CurrentToken;
-
     public bool HasPendingRecovery => _inner.HasPendingRecovery;
 
     public Task<UpdateOrchestrationResult> CheckForUpdatesAsync(CancellationToken cancellationToken = default) =>

@@ -95,16 +95,9 @@ public sealed class LauncherSelfUpdateHomologation : IDisposable
 /// <summary>The launcher's self-update composition as the composition root exposes it.</summary>
 public sealed class LauncherSelfUpdateComposition
 {
-    private LauncherSelfUpdateComposition(bool isEnabled, string status)
+    private LauncherSelfUpdateComposition()
     {
-        IsEnabled = isEnabled;
-        Status = status;
     }
 
-    public static LauncherSelfUpdateComposition Disabled { get; } =
-        new(false, "Launcher self-update homologation is not composed.");
-
-    public bool IsEnabled { get; }
-
-    public string Status { get; }
+    public static LauncherSelfUpdateComposition Disabled { get; } = new();
 }
