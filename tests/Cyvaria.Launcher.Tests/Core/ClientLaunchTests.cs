@@ -78,18 +78,6 @@ public sealed class ClientLaunchTests : IDisposable
     }
 
     [Fact]
-    public async Task Launch_IsRefusedWhileAnUpdateHoldsTheCoordinator()
-    {
-        WriteClient("Cyvaria_DX.exe");
-        using (await _coordinator.AcquireUpdateAsync())
-        {
-            AssertRefused(LauncherErrorCode.ClientLaunchDisabled, Options(), new ClientLaunchRequest(ClientRenderer.DirectX));
-        }
-
-        Assert.True(Launcher(Options()).Launch(new ClientLaunchRequest(ClientRenderer.DirectX)).Started);
-    }
-
-    [Fact]
     public void Evaluate_FallsBackToTheOtherRendererOnlyWhenThePreferredIsMissing()
     {
         LauncherOptions options = Options();

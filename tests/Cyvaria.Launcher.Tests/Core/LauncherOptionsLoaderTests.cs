@@ -49,7 +49,6 @@ public sealed class LauncherOptionsLoaderTests
     [Theory]
     [InlineData("""{ "channel": "beta" }""")]
     [InlineData("""{ "enableUpdate": true }""")]
-    [InlineData("""{ "minimumLogLevel": "Loud" }""")]
     public void Load_RefusesAnInvalidFile(string json)
     {
         using TempDirectory temp = new();

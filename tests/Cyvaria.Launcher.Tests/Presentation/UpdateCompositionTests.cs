@@ -52,18 +52,22 @@ public sealed class UpdateCompositionTests : IDisposable
     {
         using TestSigner lab = new("cyvaria-lab-test");
         string sha256 = TestManifests.Sha256(lab.PublicKey);
-        string path = _updates.Temp.Write("public-key.json", System.Text.Json.JsonSerializer.Serialize(new
+        string KeyDocument(string name, string declaredSha256) => _updates.Temp.Write(name, System.Text.Json.JsonSerializer.Serialize(new
         {
             keyId = lab.KeyId,
             algorithm = "ECDSA-P256-SHA256",
             publicKey = lab.PublicKeyBase64,
-            sha256
+            sha256 = declaredSha256
         }));
+        string path = KeyDocument("public-key.json", sha256);
 
         RootTrustAnchor anchor = StagingClientHomologationComposition.LoadStagingAnchor(path, lab.KeyId, sha256);
 
         Assert.Equal(sha256, anchor.Fingerprints[lab.KeyId]);
         Assert.Throws<InvalidOperationException>(() => StagingClientHomologationComposition.LoadStagingAnchor(path, "other-key", sha256));
-        Assert.Throws<InvalidOperationException>(() => StagingClientHomologationComposition.LoadStagingAnchor(path, lab.KeyId, new string('0', 64)));
+        string forged = KeyDocument("forged-key.json", new string('0', 64));
+        InvalidOperationException error = Assert.Throws<InvalidOperationException>(
+            () => StagingClientHomologationComposition.LoadStagingAnchor(forged, lab.KeyId, new string('0', 64)));
+        Assert.Contains("hash does not match", error.Message);
     }
 }

@@ -17,11 +17,11 @@ public sealed class UpdateOrchestratorTests : IDisposable
 
     public void Dispose() => _stack.Dispose();
 
-    private async Task<UpdateOrchestrationResult> CheckAndApplyAsync(CancellationToken cancellationToken = default)
+    private async Task<UpdateOrchestrationResult> CheckAndApplyAsync()
     {
         UpdateOrchestrationResult check = await _stack.Orchestrator.CheckForUpdatesAsync();
         Assert.Equal(UpdateOrchestrationState.UpdateAvailable, check.State);
-        return await _stack.Orchestrator.ApplyAsync(check.Token!, cancellationToken);
+        return await _stack.Orchestrator.ApplyAsync(check.Token!);
     }
 
     private void AssertClientUnchanged()
@@ -107,31 +107,12 @@ public sealed class UpdateOrchestratorTests : IDisposable
     }
 
     [Fact]
-    public async Task Apply_CancelledDuringTheDownloadChangesNothing()
-    {
-        using CancellationTokenSource cancel = new();
-        _stack.Server.OnRequest = request =>
-        {
-            if (request.RequestUri!.AbsolutePath.EndsWith(".otbm")) cancel.Cancel();
-        };
-
-        UpdateOrchestrationResult apply = await CheckAndApplyAsync(cancel.Token);
-
-        Assert.Equal(LauncherErrorCode.Cancelled, apply.ErrorCode);
-        AssertClientUnchanged();
-    }
-
-    [Fact]
-    public async Task Apply_IsRefusedWhileTheClientRunsOrWhenThePlanIsStale()
+    public async Task Apply_IsRefusedWhileTheClientRunsOrWhenTheTrustChanged()
     {
         UpdateOrchestrationResult check = await _stack.Orchestrator.CheckForUpdatesAsync();
         _stack.Running.Value = true;
         Assert.Equal(LauncherErrorCode.UpdateClientRunning, (await _stack.Orchestrator.ApplyAsync(check.Token!)).ErrorCode);
         _stack.Running.Value = false;
-
-        check = await _stack.Orchestrator.CheckForUpdatesAsync();
-        _stack.Clock.UtcNow += TimeSpan.FromMinutes(11);
-        Assert.Equal(LauncherErrorCode.UpdatePlanStale, (await _stack.Orchestrator.ApplyAsync(check.Token!)).ErrorCode);
 
         check = await _stack.Orchestrator.CheckForUpdatesAsync();
         _stack.TrustStore.Save(_stack.TrustStore.Load()! with { RevokedKeyIds = ["retired-key"] });

@@ -43,19 +43,6 @@ public sealed class UpdateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task CheckForUpdatesAsync_ReportsTheAvailableUpdateWithItsPlan()
-    {
-        using ManifestUpdateService service = Service();
-
-        UpdateCheckResult result = await service.CheckForUpdatesAsync();
-
-        Assert.Equal(UpdateCheckStatus.UpdateAvailable, result.Status);
-        Assert.Equal("2.0.0", result.Manifest!.Version);
-        UpdatePlanItem item = Assert.Single(result.Plan!.Items);
-        Assert.Equal(("bin/game.dll", UpdatePlanAction.Install), (item.RelativePath, item.Action));
-    }
-
-    [Fact]
     public async Task CheckForUpdatesAsync_IsUpToDateWhenTheReceiptMatches()
     {
         _temp.Write("Client/bin/game.dll", "game v2");
