@@ -37,6 +37,7 @@ public sealed class SelfUpdateTests : IDisposable
         AssertDisabled("staging or production", new() { EnableUpdates = true, Channel = "local" });
         AssertDisabled("No launcher manifest URI", new() { EnableUpdates = true, Channel = "production" });
         AssertDisabled("No embedded root trust key", anchor: RootTrustAnchor.FromJson("""{"keys":[]}"""));
+        AssertDisabled("failed closed", new() { EnableUpdates = true, Channel = "production", LauncherManifestUri = "launcher/manifest.json" });
         File.Delete(Path.Combine(_install.InstallRoot, "Cyvaria.Launcher.Core.dll"));
         AssertDisabled("updater is not installed");
         File.Delete(_install.Paths.LauncherExecutable);

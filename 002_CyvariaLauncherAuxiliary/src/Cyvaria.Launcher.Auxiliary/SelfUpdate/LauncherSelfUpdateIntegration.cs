@@ -127,7 +127,7 @@ public sealed class LauncherSelfUpdateIntegration : IDisposable
                 effectiveClock,
                 logger);
         }
-        catch (LauncherException exception)
+        catch (Exception exception) when (exception is LauncherException or UriFormatException)
         {
             return Disabled("Launcher self-update failed closed: " + exception.Message);
         }
