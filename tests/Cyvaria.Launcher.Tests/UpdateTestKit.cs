@@ -139,6 +139,16 @@ public sealed class FakeUpdateServer : HttpMessageHandler
     }
 }
 
+/// <summary>A response body that breaks off after its first bytes, as a connection reset by the server does.</summary>
+public sealed class DroppedConnectionStream(byte[] head) : MemoryStream(head)
+{
+    public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+    {
+        int read = await base.ReadAsync(buffer, cancellationToken);
+        return read > 0 ? read : throw new IOException("Connection reset by peer.", new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.ConnectionReset));
+    }
+}
+
 /// <summary>A trust state store held in memory.</summary>
 public sealed class MemoryTrustStateStore : ITrustStateStore
 {

@@ -60,6 +60,26 @@ public sealed class HttpFileDownloaderTests : IDisposable
     }
 
     [Fact]
+    public async Task DownloadAsync_RetriesAConnectionThatFailsOrDrops()
+    {
+        int calls = 0;
+        _server.Serve("/client/bin/game.dll", _ => ++calls switch
+        {
+            1 => throw new HttpRequestException("Connection refused (updates.cyvaria.test:443)"),
+            2 => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StreamContent(new DroppedConnectionStream(Content[..4])) },
+            _ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(Content) }
+        });
+        string destination = _temp.Combine("staging", "game.dll");
+        using HttpFileDownloader downloader = Downloader();
+
+        UpdateFileDownloadResult result = await DownloadAsync(downloader, TestManifests.Sha256(Content), destination);
+
+        Assert.True(result.Succeeded, result.Message);
+        Assert.Equal(Content, File.ReadAllBytes(destination));
+        Assert.Equal(3, calls);
+    }
+
+    [Fact]
     public async Task DownloadAsync_ResumesAPartialFileWithTheSameETag()
     {
         int half = Content.Length / 2;

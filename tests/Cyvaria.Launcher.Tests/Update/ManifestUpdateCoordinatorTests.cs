@@ -104,6 +104,14 @@ public sealed class ManifestUpdateCoordinatorTests : IDisposable
             : new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(envelope) });
         Assert.True((await ResolveAsync()).Succeeded);
         Assert.Equal(2, calls);
+
+        calls = 0;
+        _server.Serve("/client/manifest.json", _ => new HttpResponseMessage(HttpStatusCode.OK)
+        {
+            Content = ++calls == 1 ? new StreamContent(new DroppedConnectionStream("{\"pay"u8.ToArray())) : new StringContent(envelope)
+        });
+        Assert.True((await ResolveAsync()).Succeeded);
+        Assert.Equal(2, calls);
     }
 
     private RootTrustAnchor KeyRingWithSpare()

@@ -132,7 +132,7 @@ public sealed class HttpManifestTransport : IManifestTransport, IDisposable
         {
             return (Failure(ManifestFetchStatus.Timeout, "The manifest request timed out.", null, attempt), true);
         }
-        catch (HttpRequestException exception)
+        catch (Exception exception) when (exception is HttpRequestException or IOException)
         {
             return (Failure(ManifestFetchStatus.TransportFailure, "The update server could not be reached: " + exception.Message, null, attempt), true);
         }

@@ -122,15 +122,31 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
              _options.MaxRetries < 0 || attempt <= _options.MaxRetries + 1;
              attempt++)
         {
-            var outcome = await DownloadWithRedirectsAsync(
-                    request,
-                    sourceUri,
-                    partPath,
-                    metadataPath,
-                    resume,
-                    attempt,
-                    cancellationToken)
-                .ConfigureAwait(false);
+            DownloadOutcome outcome;
+            try
+            {
+                outcome = await DownloadWithRedirectsAsync(
+                        request,
+                        sourceUri,
+                        partPath,
+                        metadataPath,
+                        resume,
+                        attempt,
+                        cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            catch (Exception exception) when (
+                exception is HttpRequestException or HttpIOException or IOException { InnerException: System.Net.Sockets.SocketException } ||
+                (exception is OperationCanceledException && !cancellationToken.IsCancellationRequested))
+            {
+                // A refused, dropped or timed-out connection is retried; the part file keeps what arrived.
+                outcome = new DownloadOutcome(
+                    UpdateFileDownloadResult.Failure(
+                        UpdateFileDownloadStatus.Failed,
+                        "The connection to the update server failed.",
+                        attempt),
+                    Retry: true);
+            }
 
             if (outcome.Result.Succeeded || !outcome.Retry ||
                 (_options.MaxRetries >= 0 && attempt > _options.MaxRetries))
