@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Cyvaria.Launcher.Core.Errors;
+using Cyvaria.Launcher.Core.IO;
 
 namespace Cyvaria.Launcher.Core.Configuration;
 
@@ -31,7 +32,7 @@ public sealed class LauncherOptionsLoader
         try
         {
             options = JsonSerializer.Deserialize<LauncherOptions>(
-                IO.BoundedJsonFile.Read(path, MaxSettingsBytes),
+                BoundedJsonFile.Read(path, MaxSettingsBytes),
                 SerializerOptions);
         }
         catch (JsonException exception)
