@@ -1,6 +1,9 @@
+using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Cyvaria.Launcher.Core.Errors;
 using Cyvaria.Launcher.Core.IO;
 using Cyvaria.Launcher.Update.Transport;
@@ -40,7 +43,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
             var socketsHandler = new SocketsHttpHandler
             {
                 AllowAutoRedirect = false,
-                AutomaticDecompression = System.Net.DecompressionMethods.None,
+                AutomaticDecompression = DecompressionMethods.None,
                 UseCookies = false,
                 ConnectTimeout = options.Timeout,
                 PooledConnectionLifetime = TimeSpan.FromMinutes(5)
@@ -86,7 +89,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
         }
 
         var normalized = expectedSha256.ToLowerInvariant();
-        var uri = new Uri(_baseUri, $"blobs/{normalized[..2]}/{normalized}");
+        var uri = new Uri(_baseUri, $"{UpdateDownloadOptions.BlobFolderName}/{normalized[..2]}/{normalized}");
         ManifestUriPolicy.EnsureAllowed(uri, _allowedHosts, "file");
         return uri;
     }
@@ -136,7 +139,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
                     .ConfigureAwait(false);
             }
             catch (Exception exception) when (
-                exception is HttpRequestException or HttpIOException or IOException { InnerException: System.Net.Sockets.SocketException } ||
+                exception is HttpRequestException or HttpIOException or IOException { InnerException: SocketException } ||
                 (exception is OperationCanceledException && !cancellationToken.IsCancellationRequested))
             {
                 // A refused, dropped or timed-out connection is retried; the part file keeps what arrived.
@@ -229,7 +232,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
                 continue;
             }
 
-            if (response.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable)
+            if (response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
             {
                 DeleteFile(partPath);
                 DeleteFile(metadataPath);
@@ -254,7 +257,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
             }
 
             long start;
-            if (response.StatusCode == System.Net.HttpStatusCode.PartialContent)
+            if (response.StatusCode == HttpStatusCode.PartialContent)
             {
                 if (resume.PartLength <= 0 ||
                     !IsValidContentRange(
@@ -460,7 +463,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
         {
             ManagedFilePolicy.EnsureAllowed(request.RelativePath);
         }
-        catch (Core.Errors.PathSecurityException)
+        catch (PathSecurityException)
         {
             error = "The download path is unsafe.";
             return false;
@@ -489,7 +492,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
             SafePath.EnsurePathChainHasNoReparsePoints(destination);
             sourceUri = ResolveSourceUri(request.RelativePath, request.ExpectedSha256);
         }
-        catch (Core.Errors.LauncherException exception)
+        catch (LauncherException exception)
         {
             error = exception.Message;
             return false;
@@ -684,12 +687,12 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
         return TimeSpan.FromTicks(Math.Min(raw, max));
     }
 
-    private static bool IsRedirect(System.Net.HttpStatusCode statusCode) =>
-        statusCode is System.Net.HttpStatusCode.MovedPermanently
-            or System.Net.HttpStatusCode.Redirect
-            or System.Net.HttpStatusCode.RedirectMethod
-            or System.Net.HttpStatusCode.TemporaryRedirect
-            or System.Net.HttpStatusCode.PermanentRedirect;
+    private static bool IsRedirect(HttpStatusCode statusCode) =>
+        statusCode is HttpStatusCode.MovedPermanently
+            or HttpStatusCode.Redirect
+            or HttpStatusCode.RedirectMethod
+            or HttpStatusCode.TemporaryRedirect
+            or HttpStatusCode.PermanentRedirect;
 
     private static DownloadOutcome Failure(
         UpdateFileDownloadStatus status,
@@ -721,7 +724,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
             MaxDepth = 8,
             AllowTrailingCommas = false,
             ReadCommentHandling = JsonCommentHandling.Disallow,
-            UnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow
+            UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow
         };
 
     private sealed class PartMetadata

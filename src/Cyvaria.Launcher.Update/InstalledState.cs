@@ -2,8 +2,7 @@ using System.Collections.Generic;
 
 namespace Cyvaria.Launcher.Update
 {
-    public sealed class
-    InstalledFile
+    public sealed class InstalledFile
     {
         public string Path { get; init; } = string.Empty;
 
@@ -12,8 +11,7 @@ namespace Cyvaria.Launcher.Update
         public long SizeBytes { get; init; }
     }
 
-    public sealed class
-    InstalledState
+    public sealed class InstalledState
     {
         public int SchemaVersion { get; init; } = 1;
 
@@ -29,26 +27,23 @@ namespace Cyvaria.Launcher.Update
 
         public string? HighestManifestEnvelope { get; init; }
 
-        public IReadOnlyList<InstalledFile> Files { get; init; }
+        public IReadOnlyList<InstalledFile> Files { get; init; } = Array.Empty<InstalledFile>();
 
-            = System.Array.Empty<InstalledFile>();
-
-        public System.DateTimeOffset InstalledAtUtc { get; init; }
+        public DateTimeOffset InstalledAtUtc { get; init; }
 
         public InstalledFile? FindFile(string relativePath)
         {
-            var files = Files;
-            if (files is null)
+            if (Files is null)
             {
                 return null;
             }
 
-            foreach (var file in files)
+            foreach (var file in Files)
             {
                 if (string.Equals(
                     file.Path,
                     relativePath,
-                    System.StringComparison.OrdinalIgnoreCase))
+                    StringComparison.OrdinalIgnoreCase))
                 {
                     return file;
                 }

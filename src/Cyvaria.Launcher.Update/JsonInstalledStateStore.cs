@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Cyvaria.Launcher.Core.Errors;
+using Cyvaria.Launcher.Core.IO;
 using Cyvaria.Launcher.Update.Manifests;
 
 namespace Cyvaria.Launcher.Update
@@ -53,7 +54,7 @@ namespace Cyvaria.Launcher.Update
             try
             {
                 var state = JsonSerializer.Deserialize<InstalledState>(
-                    Cyvaria.Launcher.Core.IO.BoundedJsonFile.Read(
+                    BoundedJsonFile.Read(
                         _stateFilePath,
                         MaxStateBytes),
                     SerializerOptions);
@@ -109,7 +110,7 @@ namespace Cyvaria.Launcher.Update
 
             try
             {
-                Cyvaria.Launcher.Core.IO.SafePath
+                SafePath
                     .EnsurePathChainHasNoReparsePoints(
                         _stateFilePath);
                 Directory.CreateDirectory(directory);
@@ -175,7 +176,7 @@ namespace Cyvaria.Launcher.Update
             }
             else
             {
-                if (state.Files.Count > 50_000)
+                if (state.Files.Count > ManifestLimits.MaxFileCount)
                 {
                     errors.Add("Too many installed files.");
                 }
@@ -192,14 +193,14 @@ namespace Cyvaria.Launcher.Update
 
                     try
                     {
-                        var normalized = Cyvaria.Launcher.Core.IO.SafePath
+                        var normalized = SafePath
                             .EnsureSafeRelativePath(file.Path);
                         if (!paths.Add(normalized))
                         {
                             errors.Add("The state contains duplicate paths.");
                         }
                     }
-                    catch (Cyvaria.Launcher.Core.Errors.PathSecurityException)
+                    catch (PathSecurityException)
                     {
                         errors.Add("The state contains an unsafe path.");
                     }

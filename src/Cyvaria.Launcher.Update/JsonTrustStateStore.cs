@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Cyvaria.Launcher.Core.Errors;
+using Cyvaria.Launcher.Core.IO;
 using Cyvaria.Launcher.Update.Manifests;
 
 namespace Cyvaria.Launcher.Update
@@ -67,7 +68,7 @@ namespace Cyvaria.Launcher.Update
                 }
 
                 var state = JsonSerializer.Deserialize<TrustState>(
-                    Cyvaria.Launcher.Core.IO.BoundedJsonFile.Read(
+                    BoundedJsonFile.Read(
                         _stateFilePath,
                         MaxStateBytes),
                     SerializerOptions);
@@ -123,7 +124,7 @@ namespace Cyvaria.Launcher.Update
 
             try
             {
-                Cyvaria.Launcher.Core.IO.SafePath
+                SafePath
                     .EnsurePathChainHasNoReparsePoints(
                         _stateFilePath);
                 Directory.CreateDirectory(directory);
@@ -156,11 +157,10 @@ namespace Cyvaria.Launcher.Update
         {
             if (state.Authorizations is null
                 || state.Authorizations.Count > 128
-                || System.Linq.Enumerable.Any(
-                    state.Authorizations,
+                || state.Authorizations.Any(
                     item => item is null
                         || string.IsNullOrWhiteSpace(item.Document)
-                        || item.Document.Length > 64 * 1024))
+                        || item.Document.Length > ManifestLimits.MaxRotationDocumentBytes))
             {
                 throw Invalid("Invalid signed trust authorisations.");
             }

@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Cyvaria.Launcher.Core.Errors;
 using Cyvaria.Launcher.Core.IO;
+using Cyvaria.Launcher.Update.Manifests;
 
 namespace Cyvaria.Launcher.Update
 {
@@ -150,7 +151,7 @@ namespace Cyvaria.Launcher.Update
 
             try
             {
-                Cyvaria.Launcher.Core.IO.SafePath
+                SafePath
                     .EnsurePathChainHasNoReparsePoints(
                         _journalFilePath);
                 Directory.CreateDirectory(directory);
@@ -188,7 +189,7 @@ namespace Cyvaria.Launcher.Update
         {
             try
             {
-                Cyvaria.Launcher.Core.IO.SafePath
+                SafePath
                     .EnsurePathChainHasNoReparsePoints(
                         _journalFilePath);
                 if (File.Exists(_journalFilePath))
@@ -207,7 +208,7 @@ namespace Cyvaria.Launcher.Update
         private static void Validate(UpdateJournal journal)
         {
             var errors = new List<string>();
-            if (journal.SchemaVersion != 2)
+            if (journal.SchemaVersion != UpdateJournal.CurrentSchemaVersion)
             {
                 errors.Add("Unsupported journal schema version.");
             }
@@ -244,7 +245,7 @@ namespace Cyvaria.Launcher.Update
             }
 
             if (string.IsNullOrWhiteSpace(journal.ReleaseId)
-                || journal.ReleaseId.Length > 64)
+                || journal.ReleaseId.Length > ManifestLimits.MaxReleaseIdLength)
             {
                 errors.Add("The journal release identifier is invalid.");
             }
@@ -254,14 +255,14 @@ namespace Cyvaria.Launcher.Update
                 errors.Add("The journal manifest hash is invalid.");
             }
 
-            if (!Cyvaria.Launcher.Update.Manifests.ManifestVersion.TryParse(
+            if (!ManifestVersion.TryParse(
                 journal.Version,
                 out _))
             {
                 errors.Add("The journal version is invalid.");
             }
 
-            if (!Cyvaria.Launcher.Update.Manifests.ManifestChannels.IsKnown(
+            if (!ManifestChannels.IsKnown(
                 journal.Channel))
             {
                 errors.Add("The journal channel is invalid.");
@@ -277,7 +278,7 @@ namespace Cyvaria.Launcher.Update
             }
             else
             {
-                if (journal.Files.Count > 50_000)
+                if (journal.Files.Count > ManifestLimits.MaxFileCount)
                 {
                     errors.Add("The journal contains too many files.");
                 }
@@ -311,9 +312,9 @@ namespace Cyvaria.Launcher.Update
 
             try
             {
-                _ = Cyvaria.Launcher.Core.IO.SafePath.NormalizeRoot(root);
+                _ = SafePath.NormalizeRoot(root);
             }
-            catch (Cyvaria.Launcher.Core.Errors.PathSecurityException)
+            catch (PathSecurityException)
             {
                 errors.Add($"The journal {label} root is unsafe.");
             }
@@ -339,7 +340,7 @@ namespace Cyvaria.Launcher.Update
                     errors.Add("The journal contains duplicate paths.");
                 }
             }
-            catch (Cyvaria.Launcher.Core.Errors.PathSecurityException)
+            catch (PathSecurityException)
             {
                 errors.Add("The journal contains an unsafe path.");
             }
@@ -350,7 +351,7 @@ namespace Cyvaria.Launcher.Update
             }
 
             if (file.ExpectedSizeBytes < 0
-                || file.ExpectedSizeBytes > 4L * 1024 * 1024 * 1024)
+                || file.ExpectedSizeBytes > ManifestLimits.MaxFileSizeBytes)
             {
                 errors.Add("The journal contains an invalid expected size.");
             }
@@ -411,7 +412,7 @@ namespace Cyvaria.Launcher.Update
             {
                 _ = ManagedFilePolicy.EnsureAllowed(path);
             }
-            catch (Cyvaria.Launcher.Core.Errors.PathSecurityException)
+            catch (PathSecurityException)
             {
                 errors.Add($"The journal {label} path is unsafe.");
             }

@@ -119,7 +119,7 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
             }
 
             var resolution = await _coordinator.ResolveAsync(context, cancellationToken).ConfigureAwait(false);
-            if (resolution.Succeeded is false)
+            if (!resolution.Succeeded)
             {
                 return Fail(resolution.ErrorCode, resolution.Message);
             }

@@ -104,8 +104,7 @@ public sealed class ManifestUpdateCoordinator : IDisposable
         }
         else
         {
-            var effectiveVerifier = new SignedManifestVerifier(keyRing);
-            verification = effectiveVerifier.Verify(fetch.Content, context);
+            verification = new SignedManifestVerifier(keyRing).Verify(fetch.Content, context);
         }
 
         if (!verification.Succeeded)

@@ -57,7 +57,7 @@ public sealed class ManifestUpdateService : IUpdateService, IDisposable
                 "Updates are not enabled in this build.");
         }
 
-        if (!ManifestVersion.TryParse(_options.LauncherVersion, out var minimumVersion))
+        if (!ManifestVersion.TryParse(_options.LauncherVersion, out var launcherVersion))
         {
             return new UpdateCheckResult(
                 UpdateCheckStatus.Failed,
@@ -85,7 +85,7 @@ public sealed class ManifestUpdateService : IUpdateService, IDisposable
 
         var context = new ManifestVerificationContext(
             _options.Channel,
-            minimumVersion,
+            launcherVersion,
             previousVersion,
             _clock.UtcNow,
             AllowUnsignedLocalManifest: _options.AllowUnsignedLocalManifest,

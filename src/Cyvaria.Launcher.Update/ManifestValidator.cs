@@ -181,7 +181,7 @@ public sealed class ManifestValidator
             return;
         }
 
-        if (path.Length > 240)
+        if (path.Length > ManagedFilePolicy.MaxRelativePathLength)
         {
             errors.Add("The manifest contains a path that is too long.");
             return;

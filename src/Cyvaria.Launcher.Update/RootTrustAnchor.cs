@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Cyvaria.Launcher.Core.Errors;
 using Cyvaria.Launcher.Update.Manifests;
 
@@ -48,7 +49,7 @@ public sealed class RootTrustAnchor
             document = JsonSerializer.Deserialize<AnchorDocument>(json, new JsonSerializerOptions
             {
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
-                UnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow
+                UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow
             });
         }
         catch (JsonException exception)

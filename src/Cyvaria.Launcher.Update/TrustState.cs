@@ -1,5 +1,3 @@
-using Cyvaria.Launcher.Core;
-
 namespace Cyvaria.Launcher.Update;
 
 /// <summary>The persisted trust state: accepted authorizations, added keys and revoked key ids.</summary>

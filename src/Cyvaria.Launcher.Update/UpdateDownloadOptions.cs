@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Cyvaria.Launcher.Core.Errors;
+using Cyvaria.Launcher.Update.Manifests;
 using Cyvaria.Launcher.Update.Transport;
 
 namespace Cyvaria.Launcher.Update;
@@ -17,8 +18,8 @@ public sealed class UpdateDownloadOptions
     public TimeSpan Timeout { get; init; } = TimeSpan.FromSeconds(30);
     public int MaxAttempts { get; init; } = 3;
     public int MaxRedirects { get; init; } = 2;
-    public long MaxFileBytes { get; init; } = 4294967296L;
-    public long MinimumFreeSpaceBytes { get; init; } = 256L * 1024L * 1024L;
+    public long MaxFileBytes { get; init; } = ManifestLimits.MaxFileSizeBytes;
+    public long MinimumFreeSpaceBytes { get; init; } = UpdateTransactionOptions.DefaultMinimumFreeSpaceBytes;
     public TimeSpan RetryBaseDelay { get; init; } = TimeSpan.FromMilliseconds(250);
     public string PartialExtension => ".part";
     public string PartialMetadataExtension => ".part.json";
@@ -68,7 +69,7 @@ public sealed class UpdateDownloadOptions
                 "The download redirect count must be between 0 and 5.");
         }
 
-        if (MaxFileBytes < 1 || MaxFileBytes > 4294967296L)
+        if (MaxFileBytes < 1 || MaxFileBytes > ManifestLimits.MaxFileSizeBytes)
         {
             throw new LauncherException(
                 LauncherErrorCode.ManifestInvalid,

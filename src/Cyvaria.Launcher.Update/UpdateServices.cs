@@ -44,7 +44,7 @@ namespace Cyvaria.Launcher.Update
             {
                 try
                 {
-                    var processes = System.Diagnostics.Process.GetProcessesByName(name);
+                    var processes = Process.GetProcessesByName(name);
                     try
                     {
                         if (processes.Length > 0)

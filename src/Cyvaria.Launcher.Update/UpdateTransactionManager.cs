@@ -1,4 +1,10 @@
+using System.Security.Cryptography;
 using System.Text.Json;
+using Cyvaria.Launcher.Core.Diagnostics;
+using Cyvaria.Launcher.Core.Errors;
+using Cyvaria.Launcher.Core.IO;
+using Cyvaria.Launcher.Core.Time;
+using Cyvaria.Launcher.Update.Manifests;
 
 namespace Cyvaria.Launcher.Update;
 
@@ -71,11 +77,11 @@ public sealed class UpdateTransactionManager
     private readonly IInstalledStateStore _stateStore;
     private readonly IUpdateJournalStore _journalStore;
     private readonly IClientRunningDetector _clientRunning;
-    private readonly Core.Time.IClock _clock;
-    private readonly Core.Diagnostics.ILauncherLogger? _logger;
+    private readonly IClock _clock;
+    private readonly ILauncherLogger? _logger;
     private readonly IUpdateFaultInjector _faults;
-    private readonly Core.IO.IDiskSpaceProvider _diskSpace;
-    private readonly Func<Manifests.TrustedKeyRing> _keyRingProvider;
+    private readonly IDiskSpaceProvider _diskSpace;
+    private readonly Func<TrustedKeyRing> _keyRingProvider;
 
     public UpdateTransactionManager(
         UpdateTransactionOptions options,
@@ -83,11 +89,11 @@ public sealed class UpdateTransactionManager
         IInstalledStateStore installedStateStore,
         IUpdateJournalStore journalStore,
         IClientRunningDetector clientRunningDetector,
-        Core.Time.IClock clock,
-        Core.Diagnostics.ILauncherLogger? logger,
+        IClock clock,
+        ILauncherLogger? logger,
         IUpdateFaultInjector? faultInjector,
-        Core.IO.IDiskSpaceProvider? diskSpaceProvider,
-        Func<Manifests.TrustedKeyRing> keyRingProvider)
+        IDiskSpaceProvider? diskSpaceProvider,
+        Func<TrustedKeyRing> keyRingProvider)
     {
         Options = options ?? throw new ArgumentNullException(nameof(options));
         Layout = UpdateIsolationPolicy.Validate(options);
@@ -115,7 +121,7 @@ public sealed class UpdateTransactionManager
             {
                 return _journalStore.Load() is { State: not (UpdateJournalState.Completed or UpdateJournalState.RolledBack) };
             }
-            catch (Core.Errors.LauncherException)
+            catch (LauncherException)
             {
                 return true;
             }
@@ -123,7 +129,7 @@ public sealed class UpdateTransactionManager
     }
 
     /// <summary>The highest version the receipt has ever recorded; null without a receipt.</summary>
-    public Manifests.ManifestVersion? GetInstalledVersionFloor()
+    public ManifestVersion? GetInstalledVersionFloor()
     {
         InstalledState? receipt = _stateStore.Load();
         if (receipt is null)
@@ -131,29 +137,29 @@ public sealed class UpdateTransactionManager
             return null;
         }
 
-        return Manifests.ManifestVersion.TryParse(receipt.HighestVersion ?? receipt.Version, out var floor)
+        return ManifestVersion.TryParse(receipt.HighestVersion ?? receipt.Version, out var floor)
             ? floor
-            : throw new Core.Errors.LauncherException(Core.Errors.LauncherErrorCode.StateInvalid, "The installed version is not a valid semantic version.");
+            : throw new LauncherException(LauncherErrorCode.StateInvalid, "The installed version is not a valid semantic version.");
     }
 
     public Task<UpdatePlan> PlanAsync(AuthenticatedManifest manifest, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(manifest);
         cancellationToken.ThrowIfCancellationRequested();
-        Manifests.SignedManifest signed = manifest.Manifest;
+        SignedManifest signed = manifest.Manifest;
         if (!string.Equals(signed.Channel, Options.ExpectedChannel, StringComparison.Ordinal))
         {
-            throw new Core.Errors.LauncherException(Core.Errors.LauncherErrorCode.ManifestChannelMismatch, "The manifest channel does not match this update path.");
+            throw new LauncherException(LauncherErrorCode.ManifestChannelMismatch, "The manifest channel does not match this update path.");
         }
 
-        if (!string.Equals(Manifests.ManifestComponents.EffectiveComponent(signed), Options.ExpectedComponent, StringComparison.Ordinal))
+        if (!string.Equals(ManifestComponents.EffectiveComponent(signed), Options.ExpectedComponent, StringComparison.Ordinal))
         {
-            throw new Core.Errors.LauncherException(Core.Errors.LauncherErrorCode.ManifestInvalid, "The manifest component does not match this update path.");
+            throw new LauncherException(LauncherErrorCode.ManifestInvalid, "The manifest component does not match this update path.");
         }
 
         if (signed.Files.Any(file => !UpdateIsolationPolicy.IsTargetPathAllowed(Layout.TargetLayout, file.Path)))
         {
-            throw new Core.Errors.LauncherException(Core.Errors.LauncherErrorCode.UpdateIsolationViolation, "The manifest targets a reserved launcher entry.");
+            throw new LauncherException(LauncherErrorCode.UpdateIsolationViolation, "The manifest targets a reserved launcher entry.");
         }
 
         return Task.FromResult(new UpdatePlanner().CreatePlan(manifest, _stateStore.Load()!, Layout.ClientRoot));
@@ -169,23 +175,23 @@ public sealed class UpdateTransactionManager
         ArgumentNullException.ThrowIfNull(manifest);
         if (_clientRunning.IsRunning())
         {
-            return Refused(Core.Errors.LauncherErrorCode.UpdateClientRunning, "Close the CYVARIA client before updating.");
+            return Refused(LauncherErrorCode.UpdateClientRunning, "Close the CYVARIA client before updating.");
         }
 
         using FileStream? updateLock = TryLock();
         if (updateLock is null)
         {
-            return Refused(Core.Errors.LauncherErrorCode.UpdateTransactionBusy, "Another update transaction is in progress.");
+            return Refused(LauncherErrorCode.UpdateTransactionBusy, "Another update transaction is in progress.");
         }
 
         if (HasPendingTransaction)
         {
-            return Refused(Core.Errors.LauncherErrorCode.UpdateTransactionBusy, "An interrupted update must be recovered first.");
+            return Refused(LauncherErrorCode.UpdateTransactionBusy, "An interrupted update must be recovered first.");
         }
 
         if (!manifest.IsUnsignedLocal && !SignatureStillTrusted(manifest))
         {
-            return Refused(Core.Errors.LauncherErrorCode.SignatureInvalid, "The manifest signature is no longer trusted.");
+            return Refused(LauncherErrorCode.SignatureInvalid, "The manifest signature is no longer trusted.");
         }
 
         UpdatePlan plan;
@@ -195,14 +201,14 @@ public sealed class UpdateTransactionManager
             plan = transaction ?? await PlanAsync(manifest, cancellationToken).ConfigureAwait(false);
             previous = _stateStore.Load();
         }
-        catch (Core.Errors.LauncherException exception)
+        catch (LauncherException exception)
         {
             return Refused(exception.Code, exception.Message);
         }
 
         if (plan.BytesToWrite > Options.MaxTransactionBytes)
         {
-            return Refused(Core.Errors.LauncherErrorCode.UpdateSizeLimitExceeded, "The update exceeds the transaction size limit.");
+            return Refused(LauncherErrorCode.UpdateSizeLimitExceeded, "The update exceeds the transaction size limit.");
         }
 
         if (plan.FilesToWrite == 0)
@@ -212,7 +218,7 @@ public sealed class UpdateTransactionManager
 
         if (_diskSpace.GetAvailableFreeSpace(Layout.StagingRoot) < plan.BytesToWrite + Options.MinimumFreeSpaceBytes)
         {
-            return Refused(Core.Errors.LauncherErrorCode.UpdateDiskSpaceInsufficient, "There is not enough free disk space for the update.");
+            return Refused(LauncherErrorCode.UpdateDiskSpaceInsufficient, "There is not enough free disk space for the update.");
         }
 
         string transactionId = Guid.NewGuid().ToString("N");
@@ -274,7 +280,7 @@ public sealed class UpdateTransactionManager
         DeleteDirectory(journal.StagingRoot);
         PruneBackups(transactionId);
         progress.Report(UpdateTransactionPhase.Completed, "The update was installed.");
-        _logger?.Log(Core.Diagnostics.LogLevel.Information, "An update transaction was committed.", properties: new Dictionary<string, object?>
+        _logger?.Log(LogLevel.Information, "An update transaction was committed.", properties: new Dictionary<string, object?>
         {
             ["transactionId"] = transactionId,
             ["version"] = journal.Version,
@@ -290,7 +296,7 @@ public sealed class UpdateTransactionManager
         using FileStream? updateLock = TryLock();
         if (updateLock is null)
         {
-            return Task.FromResult(new UpdateRecoveryResult(UpdateRecoveryStatus.Failed, "Another update transaction is in progress.", null, Core.Errors.LauncherErrorCode.UpdateTransactionBusy));
+            return Task.FromResult(new UpdateRecoveryResult(UpdateRecoveryStatus.Failed, "Another update transaction is in progress.", null, LauncherErrorCode.UpdateTransactionBusy));
         }
 
         UpdateJournal? journal;
@@ -298,9 +304,9 @@ public sealed class UpdateTransactionManager
         {
             journal = _journalStore.Load();
         }
-        catch (Core.Errors.LauncherException exception)
+        catch (LauncherException exception)
         {
-            return Task.FromResult(new UpdateRecoveryResult(UpdateRecoveryStatus.Failed, exception.Message, null, Core.Errors.LauncherErrorCode.UpdateRollbackFailed));
+            return Task.FromResult(new UpdateRecoveryResult(UpdateRecoveryStatus.Failed, exception.Message, null, LauncherErrorCode.UpdateRollbackFailed));
         }
 
         if (journal is null)
@@ -321,7 +327,7 @@ public sealed class UpdateTransactionManager
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            return Task.FromResult(new UpdateRecoveryResult(UpdateRecoveryStatus.Failed, "The interrupted update could not be rolled back: " + exception.Message, journal.TransactionId, Core.Errors.LauncherErrorCode.UpdateRollbackFailed));
+            return Task.FromResult(new UpdateRecoveryResult(UpdateRecoveryStatus.Failed, "The interrupted update could not be rolled back: " + exception.Message, journal.TransactionId, LauncherErrorCode.UpdateRollbackFailed));
         }
 
         return Task.FromResult(new UpdateRecoveryResult(UpdateRecoveryStatus.RolledBack, "The interrupted update was rolled back.", journal.TransactionId));
@@ -334,7 +340,7 @@ public sealed class UpdateTransactionManager
         {
             cancellationToken.ThrowIfCancellationRequested();
             _faults.OnPhase(UpdateFaultPhase.BeforeDownload, file.RelativePath);
-            string staged = Core.IO.SafePath.CombineUnderRoot(journal.StagingRoot, file.RelativePath);
+            string staged = SafePath.CombineUnderRoot(journal.StagingRoot, file.RelativePath);
             Directory.CreateDirectory(Path.GetDirectoryName(staged)!);
             UpdateFileDownloadResult download = await _downloader.DownloadAsync(
                 new UpdateFileDownloadRequest(
@@ -351,13 +357,13 @@ public sealed class UpdateTransactionManager
 
             if (!download.Succeeded)
             {
-                throw new Core.Errors.LauncherException(Core.Errors.LauncherErrorCode.UpdateDownloadFailed, $"'{file.RelativePath}' could not be downloaded: {download.Message}");
+                throw new LauncherException(LauncherErrorCode.UpdateDownloadFailed, $"'{file.RelativePath}' could not be downloaded: {download.Message}");
             }
 
             progress.Report(UpdateTransactionPhase.Verifying, "Verifying files.", file.RelativePath);
             if (HashOf(staged) is not (long size, string sha) || size != file.ExpectedSizeBytes || sha != file.ExpectedSha256)
             {
-                throw new Core.Errors.LauncherException(Core.Errors.LauncherErrorCode.UpdateDownloadFailed, $"'{file.RelativePath}' failed its size or SHA-256 check.");
+                throw new LauncherException(LauncherErrorCode.UpdateDownloadFailed, $"'{file.RelativePath}' failed its size or SHA-256 check.");
             }
 
             _faults.OnPhase(UpdateFaultPhase.AfterDownload, file.RelativePath);
@@ -374,7 +380,7 @@ public sealed class UpdateTransactionManager
         SaveFile(ref journal, index, file = Copy(file, UpdateJournalFileState.BackingUp));
         if (HashOf(target) is (long originalSize, string originalSha))
         {
-            string backup = Core.IO.SafePath.CombineUnderRoot(journal.BackupRoot, file.RelativePath);
+            string backup = SafePath.CombineUnderRoot(journal.BackupRoot, file.RelativePath);
             Directory.CreateDirectory(Path.GetDirectoryName(backup)!);
             File.Copy(target, backup, overwrite: true);
             file = Copy(file, UpdateJournalFileState.BackedUp, originalSha, originalSize, file.RelativePath);
@@ -388,21 +394,21 @@ public sealed class UpdateTransactionManager
         _faults.OnPhase(UpdateFaultPhase.BeforeCommit, file.RelativePath);
         SaveFile(ref journal, index, file = Copy(file, UpdateJournalFileState.Installing));
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-        ResilientFileReplace.Move(Core.IO.SafePath.CombineUnderRoot(journal.StagingRoot, file.RelativePath), target);
+        ResilientFileReplace.Move(SafePath.CombineUnderRoot(journal.StagingRoot, file.RelativePath), target);
         SaveFile(ref journal, index, Copy(file, UpdateJournalFileState.Installed));
         _faults.OnPhase(UpdateFaultPhase.AfterCommit, file.RelativePath);
     }
 
     private UpdateApplyResult Fail(UpdateJournal journal, bool changed, Exception exception, Progress progress)
     {
-        Core.Errors.LauncherErrorCode code = exception switch
+        LauncherErrorCode code = exception switch
         {
-            OperationCanceledException => Core.Errors.LauncherErrorCode.Cancelled,
-            Core.Errors.LauncherException launcher => launcher.Code,
-            _ => Core.Errors.LauncherErrorCode.UpdateCommitFailed
+            OperationCanceledException => LauncherErrorCode.Cancelled,
+            LauncherException launcher => launcher.Code,
+            _ => LauncherErrorCode.UpdateCommitFailed
         };
-        string message = code == Core.Errors.LauncherErrorCode.Cancelled ? "The update was cancelled." : exception.Message;
-        _logger?.Log(Core.Diagnostics.LogLevel.Warning, "An update transaction failed.", exception);
+        string message = code == LauncherErrorCode.Cancelled ? "The update was cancelled." : exception.Message;
+        _logger?.Log(LogLevel.Warning, "An update transaction failed.", exception);
         if (!changed)
         {
             DeleteDirectory(journal.StagingRoot);
@@ -417,8 +423,8 @@ public sealed class UpdateTransactionManager
         }
         catch (Exception rollbackFailure) when (rollbackFailure is not OutOfMemoryException)
         {
-            _logger?.Log(Core.Diagnostics.LogLevel.Error, "An update transaction could not be rolled back.", rollbackFailure);
-            return new UpdateApplyResult(UpdateApplyStatus.Failed, message + " The previous files could not be restored; recovery is pending.", null, 0, journal.TransactionId, false, Core.Errors.LauncherErrorCode.UpdateRollbackFailed);
+            _logger?.Log(LogLevel.Error, "An update transaction could not be rolled back.", rollbackFailure);
+            return new UpdateApplyResult(UpdateApplyStatus.Failed, message + " The previous files could not be restored; recovery is pending.", null, 0, journal.TransactionId, false, LauncherErrorCode.UpdateRollbackFailed);
         }
 
         return new UpdateApplyResult(UpdateApplyStatus.Failed, message, null, 0, journal.TransactionId, true, code);
@@ -447,7 +453,7 @@ public sealed class UpdateTransactionManager
                 }
                 else
                 {
-                    string backup = Core.IO.SafePath.CombineUnderRoot(journal.BackupRoot, file.BackupRelativePath ?? file.RelativePath);
+                    string backup = SafePath.CombineUnderRoot(journal.BackupRoot, file.BackupRelativePath ?? file.RelativePath);
                     string restoring = target + ".restore-" + journal.TransactionId;
                     File.Copy(backup, restoring, overwrite: true);
                     ResilientFileReplace.Move(restoring, target);
@@ -473,11 +479,11 @@ public sealed class UpdateTransactionManager
 
     private bool SignatureStillTrusted(AuthenticatedManifest manifest)
     {
-        Manifests.ManifestParseResult parsed = Manifests.ManifestJson.ParseEnvelope(manifest.Envelope);
+        ManifestParseResult parsed = ManifestJson.ParseEnvelope(manifest.Envelope);
         return parsed is { Succeeded: true, Manifest: not null, SignatureBase64: not null }
-            && _keyRingProvider().TryGet(parsed.Manifest.KeyId, out Manifests.TrustedManifestKey key)
-            && Manifests.ManifestJson.TryDecodeStrictBase64(parsed.SignatureBase64, out byte[] signature)
-            && key.Verify(Manifests.ManifestCanonicalizer.WritePayloadBytes(parsed.Manifest), signature);
+            && _keyRingProvider().TryGet(parsed.Manifest.KeyId, out TrustedManifestKey key)
+            && ManifestJson.TryDecodeStrictBase64(parsed.SignatureBase64, out byte[] signature)
+            && key.Verify(ManifestCanonicalizer.WritePayloadBytes(parsed.Manifest), signature);
     }
 
     private InstalledState CreateReceipt(AuthenticatedManifest manifest, InstalledState? previous, DateTimeOffset now)
@@ -490,13 +496,13 @@ public sealed class UpdateTransactionManager
                 HighestVersion = manifest.Manifest.Version,
                 InstalledAtUtc = now,
                 Files = manifest.Manifest.Files
-                    .Select(file => new InstalledFile { Path = Core.IO.SafePath.EnsureSafeRelativePath(file.Path), Sha256 = file.Sha256.ToLowerInvariant(), SizeBytes = file.SizeBytes })
+                    .Select(file => new InstalledFile { Path = SafePath.EnsureSafeRelativePath(file.Path), Sha256 = file.Sha256.ToLowerInvariant(), SizeBytes = file.SizeBytes })
                     .ToArray()
             }
             : InstalledStateReceipts.FromManifestEnvelope(manifest.Envelope, now);
         if (previous?.HighestVersion is { } highest
-            && Manifests.ManifestVersion.TryParse(highest, out var previousHighest)
-            && Manifests.ManifestVersion.TryParse(receipt.Version, out var version)
+            && ManifestVersion.TryParse(highest, out var previousHighest)
+            && ManifestVersion.TryParse(receipt.Version, out var version)
             && previousHighest > version)
         {
             receipt = new InstalledState
@@ -533,7 +539,7 @@ public sealed class UpdateTransactionManager
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            _logger?.Log(Core.Diagnostics.LogLevel.Warning, "Old update backups could not be pruned.", exception);
+            _logger?.Log(LogLevel.Warning, "Old update backups could not be pruned.", exception);
         }
     }
 
@@ -570,7 +576,7 @@ public sealed class UpdateTransactionManager
         {
             _journalStore.Save(journal);
         }
-        catch (Core.Errors.LauncherException)
+        catch (LauncherException)
         {
             // The journal on disk still describes an unfinished transaction.
         }
@@ -602,7 +608,7 @@ public sealed class UpdateTransactionManager
         }
 
         using FileStream stream = new(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-        return (stream.Length, Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream)).ToLowerInvariant());
+        return (stream.Length, Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant());
     }
 
     private static void DeleteDirectory(string path)
@@ -620,7 +626,7 @@ public sealed class UpdateTransactionManager
         }
     }
 
-    private static UpdateApplyResult Refused(Core.Errors.LauncherErrorCode code, string message) =>
+    private static UpdateApplyResult Refused(LauncherErrorCode code, string message) =>
         new(UpdateApplyStatus.Failed, message, ErrorCode: code);
 
     /// <summary>Counts files and bytes and reports them to the observer.</summary>

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using Cyvaria.Launcher.Core.Client;
 using Cyvaria.Launcher.Core.Errors;
+using Cyvaria.Launcher.Core.IO;
 
 namespace Cyvaria.Launcher.Update.Authorization;
 
@@ -27,7 +28,7 @@ public sealed class InstalledStateClientIntegrityVerifier : IClientIntegrityVeri
                 return new BasicClientIntegrityVerifier().Verify(executablePath, relativePath);
             }
 
-            InstalledFile? expected = receipt.FindFile(Core.IO.SafePath.EnsureSafeRelativePath(relativePath));
+            InstalledFile? expected = receipt.FindFile(SafePath.EnsureSafeRelativePath(relativePath));
             using FileStream stream = new(executablePath, FileMode.Open, FileAccess.Read, FileShare.Read);
             return expected is not null
                 && stream.Length == expected.SizeBytes

@@ -85,10 +85,10 @@ public static class KeyRevocationVerifier
         if (string.IsNullOrWhiteSpace(json))
             return KeyRevocationVerificationResult.Failure(
                 new ManifestIssue(ManifestIssueCode.RotationInvalid, "The key revocation document is empty."));
-        if (Encoding.UTF8.GetByteCount(json) > 65536)
+        if (Encoding.UTF8.GetByteCount(json) > ManifestLimits.MaxRotationDocumentBytes)
             return KeyRevocationVerificationResult.Failure(
                 new ManifestIssue(ManifestIssueCode.RotationInvalid,
-                    $"The key revocation document exceeds the {65536}-byte limit."));
+                    $"The key revocation document exceeds the {ManifestLimits.MaxRotationDocumentBytes}-byte limit."));
 
         JsonDocument document;
         try
@@ -176,14 +176,14 @@ public static class KeyRevocationVerifier
                 return KeyRevocationVerificationResult.Failure(new ManifestIssue(
                     ManifestIssueCode.RotationUnauthorized, "The revocation signature is invalid."));
 
-            var rotated = keyRing.Clone();
-            rotated.Remove(statement.RevokedKeyId);
-            if (rotated.Count == 0)
+            var remaining = keyRing.Clone();
+            remaining.Remove(statement.RevokedKeyId);
+            if (remaining.Count == 0)
                 return KeyRevocationVerificationResult.Failure(new ManifestIssue(
                     ManifestIssueCode.RotationUnauthorized,
                     "The revocation would leave no trusted manifest keys."));
 
-            return KeyRevocationVerificationResult.Success(rotated, statement);
+            return KeyRevocationVerificationResult.Success(remaining, statement);
         }
     }
 
@@ -228,10 +228,10 @@ public static class KeyRevocationVerifier
         if (statement.ExpiresAtUtc <= statement.IssuedAtUtc)
             return new ManifestIssue(ManifestIssueCode.RotationInvalid,
                 "The revocation expiry must be later than its issue timestamp.");
-        if (statement.ExpiresAtUtc - statement.IssuedAtUtc > TimeSpan.FromDays(180))
+        if (statement.ExpiresAtUtc - statement.IssuedAtUtc > TimeSpan.FromDays(ManifestLimits.MaxRotationLifetimeDays))
             return new ManifestIssue(ManifestIssueCode.RotationInvalid,
-                $"The revocation validity period exceeds {180} days.");
-        var futureSkew = TimeSpan.FromMinutes(5);
+                $"The revocation validity period exceeds {ManifestLimits.MaxRotationLifetimeDays} days.");
+        var futureSkew = TimeSpan.FromMinutes(ManifestLimits.AllowedClockSkewMinutes);
         if (statement.IssuedAtUtc > utcNow + futureSkew)
             return new ManifestIssue(ManifestIssueCode.RotationInvalid,
                 "The revocation issue timestamp is in the future.");
@@ -246,15 +246,13 @@ public static class KeyRevocationVerifier
         out string? error)
     {
         error = null;
-        var schemaElement = properties["schemaVersion"];
-        var sequenceElement = properties["sequence"];
-        if (!TryReadInteger(schemaElement, out var schema)
+        if (!TryReadInteger(properties["schemaVersion"], out var schema)
             || schema is < int.MinValue or > int.MaxValue)
         {
             error = "The revocation schema version must be an integer.";
             return null;
         }
-        if (!TryReadInteger(sequenceElement, out var sequence) || sequence < 1)
+        if (!TryReadInteger(properties["sequence"], out var sequence) || sequence < 1)
         {
             error = "The revocation sequence must be a positive integer.";
             return null;

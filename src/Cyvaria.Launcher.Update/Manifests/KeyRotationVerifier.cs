@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -35,8 +36,8 @@ public static class KeyRotationVerifier
         ArgumentNullException.ThrowIfNull(keyRing);
         if (string.IsNullOrWhiteSpace(json))
             return KeyRotationVerificationResult.Failure([new ManifestIssue(ManifestIssueCode.RotationInvalid, "The key rotation document is empty.")]);
-        if (Encoding.UTF8.GetByteCount(json) > 65536)
-            return KeyRotationVerificationResult.Failure([new ManifestIssue(ManifestIssueCode.RotationInvalid, $"The key rotation document exceeds the {65536}-byte limit.")]);
+        if (Encoding.UTF8.GetByteCount(json) > ManifestLimits.MaxRotationDocumentBytes)
+            return KeyRotationVerificationResult.Failure([new ManifestIssue(ManifestIssueCode.RotationInvalid, $"The key rotation document exceeds the {ManifestLimits.MaxRotationDocumentBytes}-byte limit.")]);
 
         JsonDocument document;
         try
@@ -79,7 +80,7 @@ public static class KeyRotationVerifier
             var statement = ReadStatement(statementProperties, out var readError);
             if (statement is null)
                 return KeyRotationVerificationResult.Failure([new ManifestIssue(ManifestIssueCode.RotationInvalid, readError ?? "The rotation statement is malformed.")]);
-            if (statement.SchemaVersion != 2)
+            if (statement.SchemaVersion != KeyRotationStatement.CurrentSchemaVersion)
                 return KeyRotationVerificationResult.Failure([new ManifestIssue(ManifestIssueCode.RotationInvalid, "Unsupported key rotation schema version.")]);
             if (statement.Sequence <= minimumExclusiveSequence)
             {
@@ -87,7 +88,7 @@ public static class KeyRotationVerifier
                     ManifestIssueCode.ReplayDetected,
                     "The key rotation sequence was already applied or is older than the trusted sequence.")]);
             }
-            if (!string.Equals(statement.Type, "key-rotation", StringComparison.Ordinal))
+            if (!string.Equals(statement.Type, KeyRotationStatement.StatementType, StringComparison.Ordinal))
                 return KeyRotationVerificationResult.Failure([new ManifestIssue(ManifestIssueCode.RotationInvalid, "The key rotation statement type is invalid.")]);
             if (!string.Equals(statement.Product, "CYVARIA", StringComparison.Ordinal))
                 return KeyRotationVerificationResult.Failure([new ManifestIssue(ManifestIssueCode.RotationInvalid, "The key rotation statement product is invalid.")]);
@@ -153,8 +154,8 @@ public static class KeyRotationVerifier
     {
         ArgumentNullException.ThrowIfNull(statement);
         var builder = new StringBuilder(512);
-        builder.Append("{\"schemaVersion\":").Append(statement.SchemaVersion.ToString(System.Globalization.CultureInfo.InvariantCulture));
-        builder.Append(",\"sequence\":").Append(statement.Sequence.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        builder.Append("{\"schemaVersion\":").Append(statement.SchemaVersion.ToString(CultureInfo.InvariantCulture));
+        builder.Append(",\"sequence\":").Append(statement.Sequence.ToString(CultureInfo.InvariantCulture));
         builder.Append(",\"type\":"); ManifestCanonicalizer.AppendString(builder, statement.Type);
         builder.Append(",\"product\":"); ManifestCanonicalizer.AppendString(builder, statement.Product);
         builder.Append(",\"issuedAt\":"); ManifestCanonicalizer.AppendString(builder, ManifestCanonicalizer.FormatTimestamp(statement.IssuedAtUtc));
@@ -185,9 +186,9 @@ public static class KeyRotationVerifier
             return new ManifestIssue(ManifestIssueCode.RotationInvalid, "The rotation statement must declare issue and expiry timestamps.");
         if (statement.ExpiresAtUtc <= statement.IssuedAtUtc)
             return new ManifestIssue(ManifestIssueCode.RotationInvalid, "The rotation expiry must be later than its issue timestamp.");
-        if (statement.ExpiresAtUtc - statement.IssuedAtUtc > TimeSpan.FromDays(180))
-            return new ManifestIssue(ManifestIssueCode.RotationInvalid, $"The rotation validity period exceeds {180} days.");
-        var tolerance = TimeSpan.FromMinutes(5);
+        if (statement.ExpiresAtUtc - statement.IssuedAtUtc > TimeSpan.FromDays(ManifestLimits.MaxRotationLifetimeDays))
+            return new ManifestIssue(ManifestIssueCode.RotationInvalid, $"The rotation validity period exceeds {ManifestLimits.MaxRotationLifetimeDays} days.");
+        var tolerance = TimeSpan.FromMinutes(ManifestLimits.AllowedClockSkewMinutes);
         if (statement.IssuedAtUtc > utcNow + tolerance)
             return new ManifestIssue(ManifestIssueCode.RotationInvalid, "The rotation issue timestamp is in the future.");
         if (statement.ExpiresAtUtc <= utcNow)
@@ -238,7 +239,7 @@ public static class KeyRotationVerifier
         if (element.ValueKind != JsonValueKind.Number) return false;
         var raw = element.GetRawText();
         return raw.Length > 0 && raw.All(static character => character is >= '0' and <= '9') &&
-               long.TryParse(raw, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out value);
+               long.TryParse(raw, NumberStyles.None, CultureInfo.InvariantCulture, out value);
     }
 
     private static DateTimeOffset ReadTimestamp(JsonElement element, out string? error)
@@ -246,8 +247,8 @@ public static class KeyRotationVerifier
         error = null;
         if (element.ValueKind != JsonValueKind.String ||
             !DateTimeOffset.TryParseExact(element.GetString(), "yyyy-MM-dd'T'HH:mm:ss'Z'",
-                System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal,
+                CultureInfo.InvariantCulture,
+                DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal,
                 out var timestamp))
         {
             error = "A rotation timestamp must use the UTC format yyyy-MM-ddTHH:mm:ssZ.";

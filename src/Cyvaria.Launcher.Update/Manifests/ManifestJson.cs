@@ -44,9 +44,9 @@ public static class ManifestJson
             return ManifestParseResult.Failure(issues);
         }
 
-        if (Encoding.UTF8.GetByteCount(json) > 8388608)
+        if (Encoding.UTF8.GetByteCount(json) > ManifestLimits.MaxManifestBytes)
         {
-            issues.Add(new ManifestIssue(ManifestIssueCode.ManifestTooLarge, $"The manifest exceeds the {8388608}-byte limit."));
+            issues.Add(new ManifestIssue(ManifestIssueCode.ManifestTooLarge, $"The manifest exceeds the {ManifestLimits.MaxManifestBytes}-byte limit."));
             return ManifestParseResult.Failure(issues);
         }
 
@@ -88,7 +88,7 @@ public static class ManifestJson
             if (signatureElement.ValueKind == JsonValueKind.String)
             {
                 signature = signatureElement.GetString();
-                if (signature is not null && signature.Length <= 4096
+                if (signature is not null && signature.Length <= ManifestLimits.MaxSignatureBase64Length
                     && TryDecodeStrictBase64(signature, out byte[] decoded) && decoded.Length == 64)
                 {
                     // Structurally valid.
@@ -206,9 +206,9 @@ public static class ManifestJson
         List<SignedManifestFile> files = [];
         foreach (JsonElement item in element.EnumerateArray())
         {
-            if (files.Count >= 50000)
+            if (files.Count >= ManifestLimits.MaxFileCount)
             {
-                issues.Add(new ManifestIssue(ManifestIssueCode.FileCountInvalid, $"The manifest contains more than {50000} files."));
+                issues.Add(new ManifestIssue(ManifestIssueCode.FileCountInvalid, $"The manifest contains more than {ManifestLimits.MaxFileCount} files."));
                 return files;
             }
 

@@ -11,7 +11,7 @@ public readonly struct ManifestVersion : IComparable<ManifestVersion>, IEquatabl
     // Matches a strict SemVer value; bounds each numeric component to avoid unbounded integer growth.
     private static readonly Regex Pattern = new(
         @"^(0|[1-9][0-9]{0,4})\.(0|[1-9][0-9]{0,4})\.(0|[1-9][0-9]{0,4})(?:-([0-9A-Za-z-]+(?:\.[0-9A-Za-z-]+)*))?(?:\+[0-9A-Za-z-]+(?:\.[0-9A-Za-z-]+)*)?$",
-        RegexOptions.Compiled | RegexOptions.CultureInvariant );
+        RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     private readonly string? _text;
     private readonly string? _prerelease;
@@ -42,7 +42,7 @@ public readonly struct ManifestVersion : IComparable<ManifestVersion>, IEquatabl
     {
         version = default;
 
-        if (string.IsNullOrWhiteSpace(text) || text.Length > 64)
+        if (string.IsNullOrWhiteSpace(text) || text.Length > ManifestLimits.MaxVersionLength)
         {
             return false;
         }

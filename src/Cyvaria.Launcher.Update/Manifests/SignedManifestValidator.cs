@@ -30,7 +30,7 @@ public sealed class SignedManifestValidator
             return issues;
         }
 
-        if (manifest.SchemaVersion is not 2 and not 3)
+        if (manifest.SchemaVersion is not SignedManifest.LegacySchemaVersion and not SignedManifest.ComponentSchemaVersion)
         {
             issues.Add(new ManifestIssue(ManifestIssueCode.SchemaUnsupported, $"Unsupported manifest schema version {manifest.SchemaVersion}."));
         }
@@ -44,15 +44,14 @@ public sealed class SignedManifestValidator
             issues.Add(new ManifestIssue(ManifestIssueCode.ProductMismatch, "The manifest product must be CYVARIA."));
         }
 
-        if (string.IsNullOrWhiteSpace(manifest.ReleaseId) || manifest.ReleaseId.Length > 64 || !ReleaseIdPattern.IsMatch(manifest.ReleaseId))
+        if (string.IsNullOrWhiteSpace(manifest.ReleaseId) || manifest.ReleaseId.Length > ManifestLimits.MaxReleaseIdLength || !ReleaseIdPattern.IsMatch(manifest.ReleaseId))
         {
             issues.Add(new ManifestIssue(ManifestIssueCode.ReleaseIdInvalid, "The manifest release identifier is missing or malformed."));
         }
 
         ValidateChannel(manifest, context, issues);
 
-        var version = default(ManifestVersion);
-        var versionParsed = ManifestVersion.TryParse(manifest.Version, out version);
+        var versionParsed = ManifestVersion.TryParse(manifest.Version, out var version);
         if (!versionParsed)
         {
             issues.Add(new ManifestIssue(ManifestIssueCode.VersionInvalid, "The manifest version is not a valid semantic version."));
@@ -106,7 +105,7 @@ public sealed class SignedManifestValidator
             return;
         }
 
-        if (manifest.SchemaVersion == 2)
+        if (manifest.SchemaVersion == SignedManifest.LegacySchemaVersion)
         {
             if (manifest.Component is not null)
             {
@@ -166,12 +165,12 @@ public sealed class SignedManifestValidator
         }
 
         var lifetime = manifest.ExpiresAtUtc - manifest.IssuedAtUtc;
-        if (lifetime > TimeSpan.FromDays(180))
+        if (lifetime > TimeSpan.FromDays(ManifestLimits.MaxManifestLifetimeDays))
         {
-            issues.Add(new ManifestIssue(ManifestIssueCode.LifetimeTooLong, $"The manifest validity period exceeds {180} days."));
+            issues.Add(new ManifestIssue(ManifestIssueCode.LifetimeTooLong, $"The manifest validity period exceeds {ManifestLimits.MaxManifestLifetimeDays} days."));
         }
 
-        var tolerance = TimeSpan.FromMinutes(5);
+        var tolerance = TimeSpan.FromMinutes(ManifestLimits.AllowedClockSkewMinutes);
         if (manifest.IssuedAtUtc > context.UtcNow + tolerance)
         {
             issues.Add(new ManifestIssue(ManifestIssueCode.NotYetValid, "The manifest issue timestamp is in the future."));
@@ -218,9 +217,9 @@ public sealed class SignedManifestValidator
             return;
         }
 
-        if (files.Count > 50000)
+        if (files.Count > ManifestLimits.MaxFileCount)
         {
-            issues.Add(new ManifestIssue(ManifestIssueCode.FileCountInvalid, $"The manifest contains more than {50000} files."));
+            issues.Add(new ManifestIssue(ManifestIssueCode.FileCountInvalid, $"The manifest contains more than {ManifestLimits.MaxFileCount} files."));
             return;
         }
 
@@ -241,14 +240,14 @@ public sealed class SignedManifestValidator
             {
                 issues.Add(new ManifestIssue(ManifestIssueCode.FileSizeInvalid, $"The entry '{file.Path}' has a negative size."));
             }
-            else if (file.SizeBytes > 4294967296L)
+            else if (file.SizeBytes > ManifestLimits.MaxFileSizeBytes)
             {
                 issues.Add(new ManifestIssue(ManifestIssueCode.FileSizeInvalid, $"The entry '{file.Path}' exceeds the per-file size limit."));
             }
-            else if (file.SizeBytes > 68719476736L - totalSize)
+            else if (file.SizeBytes > ManifestLimits.MaxTotalSizeBytes - totalSize)
             {
                 issues.Add(new ManifestIssue(ManifestIssueCode.TotalSizeExceeded, "The manifest declares more data than the supported limit."));
-                totalSize = 68719476736L;
+                totalSize = ManifestLimits.MaxTotalSizeBytes;
             }
             else
             {
@@ -270,9 +269,9 @@ public sealed class SignedManifestValidator
             return;
         }
 
-        if (path.Length > 240)
+        if (path.Length > ManifestLimits.MaxPathLength)
         {
-            issues.Add(new ManifestIssue(ManifestIssueCode.PathUnsafe, $"The path '{path}' exceeds the {240}-character limit."));
+            issues.Add(new ManifestIssue(ManifestIssueCode.PathUnsafe, $"The path '{path}' exceeds the {ManifestLimits.MaxPathLength}-character limit."));
             return;
         }
 

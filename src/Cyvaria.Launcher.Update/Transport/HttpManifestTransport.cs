@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using Cyvaria.Launcher.Core.Errors;
 
 namespace Cyvaria.Launcher.Update.Transport;
 
@@ -42,7 +43,7 @@ public sealed class HttpManifestTransport : IManifestTransport, IDisposable
             hosts = ManifestUriPolicy.NormalizeHosts(_options.AllowedHosts);
             ManifestUriPolicy.EnsureAllowed(_options.ManifestUri!, hosts, nameof(_options.ManifestUri));
         }
-        catch (Core.Errors.LauncherException exception)
+        catch (LauncherException exception)
         {
             return Failure(ManifestFetchStatus.HostNotAllowed, exception.Message, null, 0);
         }
