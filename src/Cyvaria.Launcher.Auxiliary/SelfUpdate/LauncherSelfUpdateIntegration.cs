@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Cyvaria.Launcher.Core;
 using Cyvaria.Launcher.Core.Configuration;
 using Cyvaria.Launcher.Core.Diagnostics;
 using Cyvaria.Launcher.Core.Errors;
@@ -47,7 +46,7 @@ public sealed class LauncherSelfUpdateIntegration : IDisposable
         string installRoot,
         ILauncherLogger? logger = null,
         RootTrustAnchor? anchorOverride = null,
-        Cyvaria.Launcher.Update.Transport.IManifestTransport? transportOverride = null,
+        IManifestTransport? transportOverride = null,
         IUpdaterProcessStarter? starter = null,
         IClock? clock = null)
     {
@@ -114,7 +113,7 @@ public sealed class LauncherSelfUpdateIntegration : IDisposable
             });
             var coordinator = new ManifestUpdateCoordinator(
                 transport,
-                new Cyvaria.Launcher.Update.Manifests.SignedManifestVerifier(trust.CreateEffectiveKeyRing()),
+                new SignedManifestVerifier(trust.CreateEffectiveKeyRing()),
                 trust,
                 logger);
 
@@ -159,8 +158,7 @@ public sealed class LauncherSelfUpdateIntegration : IDisposable
 
             var marker = _paths.HealthMarkerFor(pending.RequestId);
             Directory.CreateDirectory(_paths.HealthRoot);
-            var value = _clock.UtcNow;
-            File.WriteAllText(marker, value.ToString("O") + Environment.NewLine);
+            File.WriteAllText(marker, _clock.UtcNow.ToString("O") + Environment.NewLine);
             return true;
         }
         catch (Exception exception) when (
@@ -242,7 +240,7 @@ public sealed class LauncherSelfUpdateIntegration : IDisposable
     {
         for (var index = 0; index + 1 < args.Count; index++)
         {
-            if (string.Equals(args[index], "--self-update-result", StringComparison.Ordinal))
+            if (string.Equals(args[index], LauncherSelfUpdateService.RestartArgument, StringComparison.Ordinal))
             {
                 return args[index + 1];
             }

@@ -24,7 +24,7 @@ public sealed class LauncherSelfUpdatePaths
     private LauncherSelfUpdatePaths(string installRoot)
     {
         InstallRoot = installRoot;
-        StateRoot = Path.Combine(installRoot, ".launcher");
+        StateRoot = Path.Combine(installRoot, UpdateIsolationPolicy.LauncherStateFolderName);
         SelfUpdateRoot = Path.Combine(StateRoot, SelfUpdateFolderName);
         StagingRoot = Path.Combine(SelfUpdateRoot, "staging");
         BackupRoot = Path.Combine(SelfUpdateRoot, "backups");

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using Cyvaria.Launcher.Core.Errors;
 using Cyvaria.Launcher.Core.IO;
@@ -222,7 +223,7 @@ public sealed class PostUpdateRollback
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var temp = path + ".tmp-" + Guid.NewGuid().ToString("N");
-        File.WriteAllText(temp, content, new System.Text.UTF8Encoding(false));
+        File.WriteAllText(temp, content, new UTF8Encoding(false));
         ResilientFileReplace.Move(temp, path);
     }
 }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
 using Cyvaria.Launcher.Core.Errors;
 using Cyvaria.Launcher.Core.IO;
 using Cyvaria.Launcher.Core.Time;
@@ -116,12 +117,12 @@ public sealed class SelfUpdateHandoff
             }
         }
 
-        return Path.Combine(target, "Cyvaria.Launcher.Updater.exe");
+        return Path.Combine(target, LauncherSelfUpdatePaths.UpdaterExecutableName);
     }
 
     private static string Hash(string path)
     {
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-        return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream));
+        return Convert.ToHexString(SHA256.HashData(stream));
     }
 }

@@ -7,7 +7,7 @@ public sealed class SystemLauncherProcessMonitor : ILauncherProcessMonitor
 {
     // Detects any running launcher instance by its image name.
     private readonly IClientRunningDetector _launcherDetector =
-        new Update.ProcessClientRunningDetector(["Cyvaria.Launcher.exe"]);
+        new ProcessClientRunningDetector([LauncherSelfUpdatePaths.LauncherExecutableName]);
 
     public async Task<bool> WaitForExitAsync(int processId, DateTimeOffset? startUtc, TimeSpan timeout, CancellationToken cancellationToken)
     {
