@@ -131,7 +131,7 @@ public static class StagingClientHomologationComposition
         if (!string.Equals(document.KeyId, expectedKeyId, StringComparison.Ordinal)
             || !string.Equals(
                 document.Algorithm,
-                "ECDSA-P256-SHA256",
+                ManifestAlgorithms.EcdsaP256Sha256,
                 StringComparison.Ordinal)
             || !string.Equals(
                 document.Sha256,

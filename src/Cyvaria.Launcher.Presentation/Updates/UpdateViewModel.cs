@@ -13,7 +13,7 @@ namespace Cyvaria.Launcher.Presentation.Updates;
 
 public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
 {
-    public const string FoundationStatus = "The launcher foundation is running. Updates and client launch are disabled in this build.";
+    public const string DisabledStatus = "The launcher foundation is running. Updates and client launch are disabled in this build.";
     public const string ReadyStatus = "The launcher is ready.";
 
     private readonly IUpdateUiDispatcher _dispatcher;
@@ -49,7 +49,7 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
         _dispatcher = dispatcher ?? throw new ArgumentNullException(nameof(dispatcher));
         _orchestrator = orchestrator;
         _launchAuthorizationPolicy = launchAuthorizationPolicy;
-        _statusText = orchestrator is null ? FoundationStatus : ReadyStatus;
+        _statusText = orchestrator is null ? DisabledStatus : ReadyStatus;
 
         if (orchestrator is null)
         {
@@ -557,15 +557,14 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
                 ProgressPercent = 100;
             }
 
-            IsProgressVisibleUpdate();
+            NotifyProgressVisibleChanged();
         });
     }
 
     private void SetPendingToken(UpdatePlanToken? token)
     {
         Volatile.Write(ref _pendingToken, token);
-        bool hasToken = token is not null;
-        Dispatch(() => HasPendingUpdate = hasToken);
+        Dispatch(() => HasPendingUpdate = token is not null);
     }
 
     private void OnStateChanged(object? sender, UpdateStateChangedEventArgs e)
@@ -586,14 +585,13 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
 
             OnPropertyChanged(nameof(CanLaunchClient));
             OnPropertyChanged(nameof(CanCheckForUpdates));
-            IsProgressVisibleUpdate();
+            NotifyProgressVisibleChanged();
         });
     }
 
     private void OnProgressChanged(object? sender, UpdateProgressEventArgs e)
     {
-        UpdateProgress progress = e.Progress;
-        Dispatch(() => ApplyProgress(progress));
+        Dispatch(() => ApplyProgress(e.Progress));
     }
 
     private void OnFailed(object? sender, UpdateFailedEventArgs e)
@@ -603,7 +601,7 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
             State = e.State;
             StatusText = e.Message;
             ErrorCode = e.ErrorCode;
-            IsProgressVisibleUpdate();
+            NotifyProgressVisibleChanged();
             OnPropertyChanged(nameof(CanLaunchClient));
             OnPropertyChanged(nameof(CanCheckForUpdates));
         });
@@ -619,7 +617,7 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
             StatusText = e.Progress.Message;
             ErrorCode = e.Progress.ErrorCode;
             ProgressPercent = 100;
-            IsProgressVisibleUpdate();
+            NotifyProgressVisibleChanged();
             OnPropertyChanged(nameof(CanLaunchClient));
             OnPropertyChanged(nameof(CanCheckForUpdates));
         });
@@ -677,7 +675,7 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
         }
 
         ProgressPercent = ComputePercent(progress);
-        IsProgressVisibleUpdate();
+        NotifyProgressVisibleChanged();
 
         if (progress.State is UpdateOrchestrationState.Failed or UpdateOrchestrationState.Completed)
         {
@@ -772,7 +770,7 @@ public sealed class UpdateViewModel : INotifyPropertyChanged, IDisposable
         });
     }
 
-    private void IsProgressVisibleUpdate()
+    private void NotifyProgressVisibleChanged()
     {
         OnPropertyChanged(nameof(IsProgressVisible));
     }
