@@ -1,5 +1,4 @@
 using Cyvaria.Launcher.Auxiliary.SelfUpdate;
-using Cyvaria.Launcher.Core;
 using Cyvaria.Launcher.Core.Configuration;
 using Cyvaria.Launcher.Core.Diagnostics;
 using Cyvaria.Launcher.Core.Errors;
@@ -116,7 +115,7 @@ public static class Program
                         downloader,
                         installedStore,
                         new JsonUpdateJournalStore(paths.JournalFile),
-                        new ProcessClientRunningDetector(["Cyvaria.Launcher.exe"]),
+                        new ProcessClientRunningDetector([LauncherSelfUpdatePaths.LauncherExecutableName]),
                         SystemClock.Instance,
                         logger,
                         null,
@@ -166,7 +165,7 @@ public static class Program
     {
         installRoot = string.Empty;
         if (args is null || args.Count != 2 ||
-            !string.Equals(args[0], "--install-root", StringComparison.Ordinal) ||
+            !string.Equals(args[0], SelfUpdateHandoff.InstallRootArgument, StringComparison.Ordinal) ||
             string.IsNullOrWhiteSpace(args[1]) ||
             !Path.IsPathRooted(args[1]) ||
             args[1].IndexOfAny(Path.GetInvalidPathChars()) >= 0)
