@@ -47,7 +47,7 @@ public sealed class LauncherCompositionRoot : IDisposable
     /// <summary>Validated launcher options.</summary>
     public LauncherOptions Options { get; }
 
-    /// <summary>Inert self-update integration point for this foundation phase.</summary>
+    /// <summary>Launcher self-update integration: the check, the handoff to the updater and the startup confirmation.</summary>
     public LauncherSelfUpdateIntegration SelfUpdate { get; }
 
     /// <summary>Application data paths.</summary>
@@ -80,7 +80,7 @@ public sealed class LauncherCompositionRoot : IDisposable
     /// <summary>A concise product-safe status message.</summary>
     public string UpdateStatusMessage { get; }
 
-    /// <summary>Creates the default foundation composition.</summary>
+    /// <summary>Creates the default composition.</summary>
     public static LauncherCompositionRoot CreateDefault(IUpdateOrchestrator? updateOrchestratorOverride = null, bool disableRealUpdates = false)
     {
         string configPath = Path.Combine(AppContext.BaseDirectory, "appsettings.local.json");
@@ -139,8 +139,7 @@ public sealed class LauncherCompositionRoot : IDisposable
             ? null
             : new OrchestratorLaunchState(updateOrchestrator);
         ClientExecutableResolver executableResolver = new ClientExecutableResolver(options.Client);
-        JsonInstalledStateStore authorityStateStore = installedStateStore;
-        InstalledStateClientIntegrityVerifier integrityVerifier = new(authorityStateStore);
+        InstalledStateClientIntegrityVerifier integrityVerifier = new(installedStateStore);
         LaunchAuthorizationPolicy launchAuthorizationPolicy = new(
             options,
             paths,
@@ -190,8 +189,8 @@ public sealed class LauncherCompositionRoot : IDisposable
             ProductName = "CYVARIA Launcher STAGING",
             Slogan = "CYVARIA Launcher STAGING",
             Channel = "staging",
-            ManifestUri = "https://staging-updates.example/client/manifest.json",
-            ManifestTrustedHosts = new[] { "staging-updates.example" },
+            ManifestUri = StagingClientHomologationComposition.StagingManifestUri,
+            ManifestTrustedHosts = new[] { StagingClientHomologationComposition.StagingHost },
             EnableUpdates = true,
             EnableClientLaunch = true,
             EnableHomologationClientLaunch = false,
@@ -223,10 +222,10 @@ public sealed class LauncherCompositionRoot : IDisposable
                     paths.StateRoot,
                     paths.InstalledStateFile,
                     options.ManifestUri,
-                    "https://staging-updates.example/client/packages/1.1.0/",
+                    StagingClientHomologationComposition.StagingDownloadBaseUri,
                     options.LauncherVersion,
-                    "cyvaria-lab-r510h",
-                    "921def3bd34f89e2483e29a6278b24ae5d1d5aa31f588fe59081edf68d4e0152"),
+                    StagingClientHomologationComposition.StagingKeyId,
+                    StagingClientHomologationComposition.StagingKeySha256),
                 logger);
 
             CoordinatedUpdateOrchestrator? orchestrator = composition.Orchestrator is null

@@ -34,15 +34,15 @@ public sealed class WpfLauncherSelfUpdateLifecycle : ILauncherSelfUpdateLifecycl
         string approvedLauncherSha256,
         IProcessStarter processStarter)
     {
-        _application = application ?? throw new System.ArgumentNullException(nameof(application));
-        _drainUpdates = drainUpdates ?? throw new System.ArgumentNullException(nameof(drainUpdates));
-        _clientRunning = clientRunning ?? throw new System.ArgumentNullException(nameof(clientRunning));
+        _application = application ?? throw new ArgumentNullException(nameof(application));
+        _drainUpdates = drainUpdates ?? throw new ArgumentNullException(nameof(drainUpdates));
+        _clientRunning = clientRunning ?? throw new ArgumentNullException(nameof(clientRunning));
         _approvedLauncherPath = Path.GetFullPath(approvedLauncherPath);
         _approvedLauncherSha256 = approvedLauncherSha256;
-        _processStarter = processStarter ?? throw new System.ArgumentNullException(nameof(processStarter));
+        _processStarter = processStarter ?? throw new ArgumentNullException(nameof(processStarter));
         if (!IsSha256(_approvedLauncherSha256))
         {
-            throw new System.ArgumentException("The approved launcher hash is invalid.", nameof(approvedLauncherSha256));
+            throw new ArgumentException("The approved launcher hash is invalid.", nameof(approvedLauncherSha256));
         }
     }
 
