@@ -227,7 +227,7 @@ public sealed class LauncherUpdateOrchestrator : IUpdateOrchestrator
 
             var observer = new OrchestrationObserver(this, token);
             var guard = new PlanGuard(this, token);
-            var result = await _manager.ApplyAsync(token.Manifest, transaction: null, cancellationToken, guard, observer).ConfigureAwait(false);
+            var result = await _manager.ApplyAsync(token.Manifest, plan: null, cancellationToken, guard, observer).ConfigureAwait(false);
             if (result.Succeeded)
             {
                 Volatile.Write(ref _token, null);

@@ -151,15 +151,15 @@ public static class UpdateIsolationPolicy
 
         // Transaction roots must live under the reserved launcher state
         // folder, never anywhere else in the installation root.
-        foreach (var managed in new[]
+        foreach ((string root, string label) in new[]
         {
             (staging, "staging"), (backup, "backup"), (download, "download")
         })
         {
-            if (!SafePath.IsUnderRoot(state, managed.Item1) || string.Equals(managed.Item1, state, StringComparison.OrdinalIgnoreCase))
+            if (!SafePath.IsUnderRoot(state, root) || string.Equals(root, state, StringComparison.OrdinalIgnoreCase))
             {
                 throw Isolation(
-                    $"The {managed.Item2} root must be a subdirectory of the reserved launcher state folder.");
+                    $"The {label} root must be a subdirectory of the reserved launcher state folder.");
             }
         }
         var transactionRoots = new[] { staging, backup, download };

@@ -167,7 +167,7 @@ public sealed class UpdateTransactionManager
 
     public async Task<UpdateApplyResult> ApplyAsync(
         AuthenticatedManifest manifest,
-        UpdatePlan? transaction = null,
+        UpdatePlan? plan = null,
         CancellationToken cancellationToken = default,
         IUpdateTransactionGuard? guard = null,
         IUpdateTransactionObserver? transactionObserver = null)
@@ -194,11 +194,10 @@ public sealed class UpdateTransactionManager
             return Refused(LauncherErrorCode.SignatureInvalid, "The manifest signature is no longer trusted.");
         }
 
-        UpdatePlan plan;
         InstalledState? previous;
         try
         {
-            plan = transaction ?? await PlanAsync(manifest, cancellationToken).ConfigureAwait(false);
+            plan ??= await PlanAsync(manifest, cancellationToken).ConfigureAwait(false);
             previous = _stateStore.Load();
         }
         catch (LauncherException exception)
