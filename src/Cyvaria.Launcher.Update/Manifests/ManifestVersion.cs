@@ -212,7 +212,8 @@ public readonly struct ManifestVersion : IComparable<ManifestVersion>, IEquatabl
 
         if (leftNumeric && rightNumeric)
         {
-            return int.Parse(left, CultureInfo.InvariantCulture).CompareTo(int.Parse(right, CultureInfo.InvariantCulture));
+            // Without leading zeros, the longer number is the larger one; any length compares.
+            return left.Length != right.Length ? left.Length.CompareTo(right.Length) : string.CompareOrdinal(left, right);
         }
 
         if (leftNumeric)

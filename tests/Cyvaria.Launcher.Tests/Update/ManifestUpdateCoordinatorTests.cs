@@ -26,7 +26,8 @@ public sealed class ManifestUpdateCoordinatorTests : IDisposable
     }
 
     private Task<ManifestResolutionResult> ResolveAsync(
-        DateTimeOffset? now = null, long maxResponseBytes = ManifestLimits.MaxManifestBytes, RootTrustAnchor? anchor = null)
+        DateTimeOffset? now = null, long maxResponseBytes = ManifestLimits.MaxManifestBytes, RootTrustAnchor? anchor = null,
+        ManifestVersion? installed = null)
     {
         TrustManager trust = new(anchor ?? _signer.Anchor, _trustStore, new Core.FixedClock(TestManifests.Now), null);
         ManifestUpdateCoordinator coordinator = new(
@@ -42,7 +43,7 @@ public sealed class ManifestUpdateCoordinatorTests : IDisposable
             new SignedManifestVerifier(trust.CreateEffectiveKeyRing()),
             trust);
         return coordinator.ResolveAsync(
-            new ManifestVerificationContext("production", ManifestVersion.Parse("1.0.0"), null, now ?? TestManifests.Now));
+            new ManifestVerificationContext("production", ManifestVersion.Parse("1.0.0"), installed, now ?? TestManifests.Now));
     }
 
     [Fact]
@@ -54,6 +55,10 @@ public sealed class ManifestUpdateCoordinatorTests : IDisposable
         Assert.Equal("2.0.0", result.Manifest!.Manifest.Version);
         Assert.False(result.Manifest.IsUnsignedLocal);
         Assert.Equal(TestManifests.Now, _trustStore.Load()!.LastKnownUtc);
+
+        _server.Publish(_signer.Envelope("2.0.0-rc.10000000000", _files, TestManifests.Now), _files);
+        result = await ResolveAsync(installed: ManifestVersion.Parse("2.0.0-rc.9999999999"));
+        Assert.True(result.Succeeded, result.Message);
     }
 
     [Fact]
