@@ -6,6 +6,8 @@ namespace Cyvaria.Launcher.Update
 
         void Save(InstalledState state);
 
+        void Delete();
+
         string? GetRecoveryManifest()
         {
             return Load()?.ManifestEnvelope;

@@ -141,6 +141,11 @@ namespace Cyvaria.Launcher.Update
             }
         }
 
+        public void Delete()
+        {
+            File.Delete(_stateFilePath);
+        }
+
         private static void ValidateState(InstalledState state)
         {
             var errors = new List<string>();

@@ -464,6 +464,19 @@ public sealed class UpdateTransactionManager
 
                 SaveFile(ref journal, index, Copy(file, UpdateJournalFileState.Restored));
             }
+
+            // A receipt written by this transaction (stamped with its start) gives way to the one it replaced.
+            if (_stateStore.Load()?.InstalledAtUtc == journal.CreatedAtUtc)
+            {
+                if (journal.PreviousManifestEnvelope.Length == 0)
+                {
+                    _stateStore.Delete();
+                }
+                else
+                {
+                    _stateStore.Save(InstalledStateReceipts.FromManifestEnvelope(journal.PreviousManifestEnvelope, journal.CreatedAtUtc));
+                }
+            }
         }
         catch
         {

@@ -107,6 +107,26 @@ public sealed class UpdateOrchestratorTests : IDisposable
     }
 
     [Fact]
+    public async Task AnApplyInterruptedAfterItsReceipt_IsRecoveredToThePreviousReceipt()
+    {
+        await CheckAndApplyAsync();
+        _stack.Publish("3.0.0", ("game.dll", "game v3"), ("data/map.otbm", "map v2"));
+        string journal = Path.Combine(_stack.StateRoot, "update-journal.json");
+        string? committing = null;
+        _stack.Faults.OnPhaseAction = (phase, _) =>
+        {
+            if (phase == UpdateFaultPhase.BeforeReceipt) committing = File.ReadAllText(journal);
+        };
+        Assert.Equal(UpdateOrchestrationState.Completed, (await CheckAndApplyAsync()).State);
+        File.WriteAllText(journal, committing);
+
+        Assert.True((await _stack.Orchestrator.RecoverAsync()).Succeeded);
+
+        Assert.Equal(("game v2", "2.0.0"), (_stack.ReadClient("game.dll"), _stack.StateStore.Load()!.Version));
+        Assert.Equal(UpdateOrchestrationState.UpdateAvailable, (await _stack.Orchestrator.CheckForUpdatesAsync()).State);
+    }
+
+    [Fact]
     public async Task Apply_IsRefusedWhileTheClientRunsOrWhenTheTrustChanged()
     {
         UpdateOrchestrationResult check = await _stack.Orchestrator.CheckForUpdatesAsync();
