@@ -308,7 +308,8 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
                     partPath,
                     start,
                     request.ExpectedSizeBytes,
-                    timeoutCts)
+                    timeoutCts,
+                    attempt)
                 .ConfigureAwait(false);
             timeoutCts.CancelAfter(Timeout.InfiniteTimeSpan);
 
@@ -319,7 +320,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
                     UpdateFileDownloadResult.Failure(
                         UpdateFileDownloadStatus.Failed,
                         "The update file could not be written.",
-                        0),
+                        attempt),
                     write.Retry);
             }
 
@@ -382,7 +383,8 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
         string partPath,
         long startOffset,
         long expectedSize,
-        CancellationTokenSource inactivity)
+        CancellationTokenSource inactivity,
+        int attempt)
     {
         var cancellationToken = inactivity.Token;
         inactivity.CancelAfter(_options.Timeout);
@@ -421,7 +423,7 @@ public sealed class HttpFileDownloader : IUpdateFileDownloader, IDisposable
                     UpdateFileDownloadResult.Failure(
                         UpdateFileDownloadStatus.ResponseTooLarge,
                         "The update file exceeds the size authorised by the manifest.",
-                        0),
+                        attempt),
                     Retry: false);
             }
 

@@ -47,7 +47,7 @@ public sealed class HttpFileDownloaderTests : IDisposable
     }
 
     [Fact]
-    public async Task DownloadAsync_RefusesAFileWithAnotherHashAndLeavesNothing()
+    public async Task DownloadAsync_RefusesAFileWithAnotherHashOrSize()
     {
         _server.Serve("/client/bin/game.dll", Encoding.UTF8.GetBytes("the client file, version 666"));
         string destination = _temp.Combine("staging", "game.dll");
@@ -57,6 +57,15 @@ public sealed class HttpFileDownloaderTests : IDisposable
 
         Assert.Equal(UpdateFileDownloadStatus.ChecksumMismatch, result.Status);
         Assert.Empty(Directory.GetFiles(_temp.Combine("staging")));
+
+        _server.Serve("/client/bin/game.dll", _ =>
+        {
+            HttpResponseMessage response = new(HttpStatusCode.OK) { Content = new ByteArrayContent([.. Content, .. Content]) };
+            response.Content.Headers.ContentLength = null;
+            return response;
+        });
+        result = await DownloadAsync(downloader, TestManifests.Sha256(Content), destination);
+        Assert.Equal((UpdateFileDownloadStatus.ResponseTooLarge, 1), (result.Status, result.Attempts));
     }
 
     [Fact]
