@@ -59,9 +59,18 @@ public sealed class WpfLauncherSelfUpdateLifecycle : ILauncherSelfUpdateLifecycl
             throw new InvalidOperationException("Launcher shutdown was already requested.");
         }
 
-        await _drainUpdates().WaitAsync(cancellationToken).ConfigureAwait(true);
-        cancellationToken.ThrowIfCancellationRequested();
-        await _application.Dispatcher.InvokeAsync(() => _application.Shutdown(), DispatcherPriority.Send, cancellationToken);
+        try
+        {
+            await _drainUpdates().WaitAsync(cancellationToken).ConfigureAwait(true);
+            cancellationToken.ThrowIfCancellationRequested();
+            await _application.Dispatcher.InvokeAsync(() => _application.Shutdown(), DispatcherPriority.Send, cancellationToken);
+        }
+        catch
+        {
+            // The launcher did not shut down: a later request may try again, and no restart is allowed.
+            Volatile.Write(ref _shutdownRequested, 0);
+            throw;
+        }
     }
 
     public Task RestartUpdatedLauncherAsync(CancellationToken cancellationToken = default)
