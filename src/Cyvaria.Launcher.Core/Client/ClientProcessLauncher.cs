@@ -41,7 +41,7 @@ public sealed class SystemProcessStarter : IProcessStarter
 
         try
         {
-            Process? process = Process.Start(startInfo);
+            using Process? process = Process.Start(startInfo);
             if (process is null)
             {
                 throw new LauncherException(
